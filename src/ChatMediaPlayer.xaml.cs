@@ -12,6 +12,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using LegacyMediaElement = System.Windows.Controls.MediaElement;
 using GarviRia.Operator.Video;
+using NAudio.Wave;
 
 namespace GarviRia.Operator.UI;
 

@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using GarviRia.Operator.Helpers;
 using GarviRia.Operator.Services;
 using GarviRia.Operator.UI.Browser;
-using GarviRia.Operator.UI.Modules;
 
 namespace GarviRia.Operator.UI
 {

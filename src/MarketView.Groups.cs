@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using GarviRia.Operator.Services;
-using GarviRia.Operator.UI.ProjectFiles;
 
 namespace GarviRia.Operator.UI;
 
