@@ -5,7 +5,7 @@ namespace GarviRia.StandIn;
 public sealed record User(string Login, string Password, bool IsAdmin);
 
 /// <summary>Everything the stand-in knows, kept in memory for the life of the process.</summary>
-public sealed class State
+public sealed partial class State
 {
     public readonly object Gate = new();
 
