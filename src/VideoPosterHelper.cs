@@ -248,7 +248,7 @@ internal static class VideoPosterHelper
     /// не меньше 120×80, если влезает, чтобы
     /// карточка в WPF Grid никогда не вырождалась.
     /// </summary>
-    public static Size FitBox(int naturalW, int naturalH, double maxW, double maxH)
+    public static Size FitBox(int naturalW, int naturalH, double maxW = 280, double maxH = 400)
     {
         // With an unknown size the fallback box is 240×160, clamped to the max.
         if (naturalW <= 0 || naturalH <= 0)
@@ -341,7 +341,7 @@ internal static class VideoPosterHelper
     }
 
     /// <summary>Размер превью ссылки: вертикальные платформы — 9:16, иначе по миниатюре, без неё — 16:9.</summary>
-    public static Size FitLinkPreviewBox(string? url, int thumbW, int thumbH,
+    public static Size FitLinkPreviewBox(string? url, int thumbW = 0, int thumbH = 0,
         double maxW = 280, double maxH = 400)
     {
         // These links always get the 9:16 reference box, and the thumbnail size is ignored.
