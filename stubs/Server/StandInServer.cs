@@ -15,6 +15,8 @@ public static class StandInServer
         var app = builder.Build();
         var state = app.Services.GetRequiredService<State>();
         app.MapAuth(state);
+        app.MapMarket(state);
+        app.MapScripts(state);
         return app;
     }
 }
