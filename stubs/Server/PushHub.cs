@@ -25,6 +25,9 @@ public sealed class PushHub
 
     private readonly object _gate = new();
     private readonly List<Connection> _connections = [];
+    // Presence goes out one push at a time, each with a snapshot taken inside, so the last one a
+    // client gets is never older than the one before it.
+    private readonly SemaphoreSlim _presenceGate = new(1, 1);
 
     /// <summary>"online" (connected, the chat in view), "afk" (connected elsewhere) or "offline".</summary>
     public string StatusOf(string login)
@@ -42,7 +45,7 @@ public sealed class PushHub
     {
         var c = new Connection(login, socket);
         lock (_gate) _connections.Add(c);
-        await SendAsync(null, presence()).ConfigureAwait(false);
+        await PushPresenceAsync(presence).ConfigureAwait(false);
         try
         {
             var buffer = new byte[4096];
@@ -65,7 +68,7 @@ public sealed class PushHub
                         && doc.RootElement.TryGetProperty("focused", out var f))
                     {
                         c.Focused = f.GetBoolean();
-                        await SendAsync(null, presence()).ConfigureAwait(false);
+                        await PushPresenceAsync(presence).ConfigureAwait(false);
                     }
                 }
                 catch (Exception ex) when (ex is JsonException or InvalidOperationException) { }
@@ -76,7 +79,20 @@ public sealed class PushHub
         finally
         {
             lock (_gate) _connections.Remove(c);
+            await PushPresenceAsync(presence).ConfigureAwait(false);
+        }
+    }
+
+    private async Task PushPresenceAsync(Func<object> presence)
+    {
+        await _presenceGate.WaitAsync().ConfigureAwait(false);
+        try
+        {
             await SendAsync(null, presence()).ConfigureAwait(false);
+        }
+        finally
+        {
+            _presenceGate.Release();
         }
     }
 
