@@ -115,9 +115,9 @@ public static class AvatarHelper
             // colour.
             foreach (var c in key)
                 hash = hash * 31 + c;
-            // Math.Abs of int.MinValue stays negative, which would give a negative index; the
-            // remainder picks one of eight palette colours otherwise.
-            return Palette[Math.Abs(hash) % Palette.Length];
+            // The hash is taken as unsigned so that every value, int.MinValue included, gives an
+            // index; the remainder picks one of eight palette colours.
+            return Palette[(uint)hash % (uint)Palette.Length];
         }
     }
 

@@ -15,6 +15,7 @@ public static class StandInServer
         var app = builder.Build();
         var state = app.Services.GetRequiredService<State>();
         app.MapAuth(state);
+        app.MapCabinet(state);
         return app;
     }
 }
