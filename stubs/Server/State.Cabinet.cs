@@ -56,8 +56,8 @@ public sealed partial class State
 
     private static Dictionary<string, List<SpendRecord>> SeedSpend(Dictionary<string, List<Pc>> pcsByLogin, DateTime now)
     {
-        // The last 31 days of hourly charges: each PC is taken to run 14 hours a day, PC i shifted
-        // by 5 hours, and each running hour costs the rate. The admin is not billed.
+        // The last 31 days of hourly charges: PC i runs from 5*i o'clock for 8 to 16 hours, a length
+        // that changes from day to day, and each running hour costs the rate. The admin is not billed.
         DateTime hour = new(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc);
         var spend = new Dictionary<string, List<SpendRecord>>(StringComparer.OrdinalIgnoreCase);
         foreach (var (login, pcs) in pcsByLogin)
@@ -67,7 +67,7 @@ public sealed partial class State
             for (int h = 31 * 24; h >= 1; h--)
             {
                 DateTime at = hour.AddHours(-h);
-                int running = Enumerable.Range(0, pcs.Count).Count(i => (at.Hour + 5 * i) % 24 < 14);
+                int running = Enumerable.Range(0, pcs.Count).Count(i => (at.Hour + 24 - 5 * i % 24) % 24 < 8 + (at.DayOfYear + 3 * i) % 9);
                 if (running > 0) records.Add(new(at, running * HourlyRate));
             }
             spend[login] = records;
