@@ -296,13 +296,6 @@ internal static class DarkMessageBox
         return string.IsNullOrEmpty(result) ? null : result;
     }
 
-    public enum LotCardMode
-    {
-        View,
-        Sold,
-        Buy,
-    }
-
     /// <summary>
     /// Returns true only in Buy mode when the Buy button is clicked. View and Sold modes always
     /// return false, because nothing sets the flag there.

@@ -1265,6 +1265,29 @@ internal sealed class MessageVm : INotifyPropertyChanged
         OnPropertyChanged(nameof(MediaCaptionVisibility));
     }
 
+    /// <summary>
+    /// Refreshes the row from the server's copy of its message after an edit: a deleted copy
+    /// leaves the placeholder, a new body is reparsed through ApplyBodyEdit with the server's edit
+    /// time (now when it sent none). The echo of this client's own edit carries the body the row
+    /// already shows, so only its edit time is taken and the loaded link preview stays.
+    /// </summary>
+    public void ApplyServer(MarketMessageInfo msg)
+    {
+        if (msg.Deleted)
+        {
+            MarkAsDeleted();
+            return;
+        }
+        var editedAt = ParseCreated(msg.EditedAt);
+        if (string.Equals(msg.Body ?? "", RawBody, StringComparison.Ordinal))
+        {
+            if (editedAt is { } when)
+                SetEditedAt(when);
+            return;
+        }
+        ApplyBodyEdit(msg.Body ?? "", editedAt);
+    }
+
     /// <summary>Снимок реакций UI → RPC (для оптимистичного toggle и откатов).</summary>
     public IReadOnlyList<MarketReactionInfo> CaptureReactions()
     {
