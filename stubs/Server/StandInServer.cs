@@ -16,6 +16,8 @@ public static class StandInServer
         var state = app.Services.GetRequiredService<State>();
         app.MapAuth(state);
         app.MapCabinet(state);
+        app.MapMarket(state);
+        app.MapScripts(state);
         return app;
     }
 }
