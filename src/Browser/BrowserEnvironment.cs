@@ -1,4 +1,5 @@
 using System.IO;
+using GarviRia.Operator.Services;
 using Microsoft.Web.WebView2.Core;
 
 namespace GarviRia.Operator.UI.Browser;
@@ -11,7 +12,7 @@ internal static class BrowserEnvironment
     private const string VipProfileTag = "v9-vip-direct";
 
     /// <summary>
-    /// Profile for media playback through the SOCKS5 proxy.
+    /// Profile for media playback through the SOCKS5 proxy of the settings (direct without one).
     /// </summary>
     private const string MediaProfileTag = "v8-media-socks";
 
@@ -20,15 +21,11 @@ internal static class BrowserEnvironment
     private static readonly SemaphoreSlim VipGate = new(1, 1);
     private static readonly SemaphoreSlim MediaGate = new(1, 1);
 
-    public const string DefaultProxyHost = "203.0.113.10";
-    public const int DefaultProxyPort = 1080;
-
     /// <summary>
-    /// Hosts that bypass the proxy.
+    /// Hosts that bypass the proxy (the proxy's own host is added to them).
     /// </summary>
     private const string ProxyBypassList =
         "<-loopback>;" +
-        $"{DefaultProxyHost};" +
         "google.com;www.google.com;*.google.com;" +
         "google.ru;www.google.ru;*.google.ru;" +
         "*.googleapis.com;*.gstatic.com;*.googleusercontent.com;*.ggpht.com;" +
@@ -72,7 +69,15 @@ internal static class BrowserEnvironment
         }
     }
 
-    public static string ProxyServer => $"socks5://{DefaultProxyHost}:{DefaultProxyPort}";
+    /// <summary>The media profile's SOCKS5 proxy ("host:port", AppSettings.MediaProxy); null when none is set.</summary>
+    public static string? MediaProxy
+    {
+        get
+        {
+            var proxy = AppSettings.Load().MediaProxy?.Trim();
+            return string.IsNullOrEmpty(proxy) ? null : proxy;
+        }
+    }
 
     public static async Task<CoreWebView2Environment> GetVipAsync(CancellationToken ct = default)
     {
@@ -101,7 +106,7 @@ internal static class BrowserEnvironment
 
     /// <summary>
     /// This returns the media profile that uses the proxy, not the direct one. UserDataFolder, by
-    /// contrast, points at the direct profile.
+    /// contrast, points at the direct profile. Without a proxy in the settings it goes direct too.
     /// </summary>
     public static async Task<CoreWebView2Environment> GetAsync(CancellationToken ct = default)
     {
@@ -114,9 +119,12 @@ internal static class BrowserEnvironment
 
             // The bypass list is quoted because it contains semicolons and a leading token in
             // angle brackets.
-            var extra = $"--proxy-server={ProxyServer} " +
-                        $"--proxy-bypass-list=\"{ProxyBypassList}\" " +
-                        CommonBrowserArgs;
+            var proxy = MediaProxy;
+            var extra = proxy is null
+                ? CommonBrowserArgs
+                : $"--proxy-server=socks5://{proxy} " +
+                  $"--proxy-bypass-list=\"{ProxyBypassList};{ProxyHost(proxy)}\" " +
+                  CommonBrowserArgs;
 
             var options = new CoreWebView2EnvironmentOptions
             {
@@ -130,6 +138,12 @@ internal static class BrowserEnvironment
         {
             MediaGate.Release();
         }
+    }
+
+    private static string ProxyHost(string proxy)
+    {
+        int colon = proxy.LastIndexOf(':');
+        return colon > 0 ? proxy[..colon] : proxy;
     }
 
     public static string EnsurePlayerHostFiles()

@@ -21,6 +21,8 @@ public sealed class AppSettings
     public double MarketScriptsFoldersRatio { get; set; } = 0.6216;
     /// <summary>Comma-separated keys of the pinned chat rows.</summary>
     public string? MarketPinnedChats { get; set; }
+    /// <summary>SOCKS5 proxy ("host:port") the link players' browser profile goes through; none = direct.</summary>
+    public string? MediaProxy { get; set; }
 
     public static string FilePath => Path.Combine(AppPaths.DataDirectory, "settings.json");
 
