@@ -305,7 +305,14 @@ public static class MarketRoutes
         int? duration = int.TryParse(meta.GetValueOrDefault("og:video:duration") ?? meta.GetValueOrDefault("video:duration"), out var d) ? d : null;
         return new
         {
-            provider = meta.GetValueOrDefault("og:site_name") ?? uri.Host,
+            // the client's provider keys (MessageVm.GuessLinkProvider), by the link's host
+            provider = uri.Host.ToLowerInvariant() switch
+            {
+                var h when h.Contains("youtube") || h.EndsWith("youtu.be") => "youtube",
+                var h when h.Contains("tiktok") => "tiktok",
+                var h when h.Contains("instagram") || h.Contains("instagr.am") => "instagram",
+                _ => "other",
+            },
             title,
             author = meta.GetValueOrDefault("author") ?? meta.GetValueOrDefault("article:author"),
             duration_sec = duration,
