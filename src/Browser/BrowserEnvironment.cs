@@ -69,16 +69,6 @@ internal static class BrowserEnvironment
         }
     }
 
-    /// <summary>The media profile's SOCKS5 proxy ("host:port", AppSettings.MediaProxy); null when none is set.</summary>
-    public static string? MediaProxy
-    {
-        get
-        {
-            var proxy = AppSettings.Load().MediaProxy?.Trim();
-            return string.IsNullOrEmpty(proxy) ? null : proxy;
-        }
-    }
-
     public static async Task<CoreWebView2Environment> GetVipAsync(CancellationToken ct = default)
     {
         // Double-checked creation: a fast path without the lock, then a second check inside the
@@ -119,11 +109,12 @@ internal static class BrowserEnvironment
 
             // The bypass list is quoted because it contains semicolons and a leading token in
             // angle brackets.
-            var proxy = MediaProxy;
-            var extra = proxy is null
+            // The proxy ("host:port") comes from the settings; none means a direct connection.
+            var proxy = AppSettings.Load().MediaProxy?.Trim();
+            var extra = string.IsNullOrEmpty(proxy)
                 ? CommonBrowserArgs
                 : $"--proxy-server=socks5://{proxy} " +
-                  $"--proxy-bypass-list=\"{ProxyBypassList};{ProxyHost(proxy)}\" " +
+                  $"--proxy-bypass-list=\"{ProxyBypassList};{proxy.Split(':')[0]}\" " +
                   CommonBrowserArgs;
 
             var options = new CoreWebView2EnvironmentOptions
@@ -138,12 +129,6 @@ internal static class BrowserEnvironment
         {
             MediaGate.Release();
         }
-    }
-
-    private static string ProxyHost(string proxy)
-    {
-        int colon = proxy.LastIndexOf(':');
-        return colon > 0 ? proxy[..colon] : proxy;
     }
 
     public static string EnsurePlayerHostFiles()
