@@ -14,5 +14,10 @@ public partial class OperatorMainWindow : Window
         _settings = settings;
         _session = session;
         InitializeComponent();
+        InitChatTab();
     }
+
+    // The Chat tab (OperatorMainWindow.Chat.cs, built with MarketView).
+    partial void InitChatTab();
+    partial void DisposeChatTab();
 }

@@ -1,0 +1,78 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace GarviRia.Operator.UI;
+
+/// <summary>The Chat tab: the MarketView of the signed-in operator.</summary>
+public partial class OperatorMainWindow
+{
+    private static readonly Brush ChatAttentionBrush = CreateChatAttentionBrush();
+
+    private MarketView? _marketView;
+
+    /// <summary>
+    /// Puts a MarketView into the Chat tab and starts its session; activates it whenever the tab
+    /// is shown and deactivates it when the tab is left. Called from the constructor after the
+    /// Cabinet tab has its view, whose avatar changes reach the chat.
+    /// </summary>
+    partial void InitChatTab()
+    {
+        _marketView = new MarketView();
+        TabChat.Content = _marketView;
+        _marketView.UnreadAttentionChanged += OnChatUnreadAttentionChanged;
+        _marketView.SetSession(_session.Token ?? "", _session.Login ?? "", _settings);
+        if (TabCabinet.Content is CabinetView cabinet)
+            cabinet.AvatarChanged += OnCabinetAvatarChanged;
+        Tabs.SelectionChanged += Tabs_ChatSelectionChanged;
+        if (Tabs.SelectedItem == TabChat)
+            _marketView.OnActivated();
+    }
+
+    private void Tabs_ChatSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // Selection changes of lists inside the tabs bubble up here too.
+        if (!ReferenceEquals(e.OriginalSource, Tabs) || _marketView == null)
+            return;
+        if (e.AddedItems.Contains(TabChat))
+            _marketView.OnActivated();
+        else if (e.RemovedItems.Contains(TabChat))
+            _marketView.OnDeactivated();
+    }
+
+    private void OnChatUnreadAttentionChanged(bool attention)
+    {
+        if (attention)
+            TabChat.Foreground = ChatAttentionBrush;
+        else
+            TabChat.ClearValue(ForegroundProperty);
+    }
+
+    private void OnCabinetAvatarChanged()
+    {
+        MarketView.InvalidateAvatarCache(_session.Login);
+        _marketView?.RehydrateAvatars();
+    }
+
+    /// <summary>Ends the chat on log out: the view stops its timers and closes its service.</summary>
+    partial void DisposeChatTab()
+    {
+        Tabs.SelectionChanged -= Tabs_ChatSelectionChanged;
+        if (TabCabinet.Content is CabinetView cabinet)
+            cabinet.AvatarChanged -= OnCabinetAvatarChanged;
+        if (_marketView == null)
+            return;
+        _marketView.UnreadAttentionChanged -= OnChatUnreadAttentionChanged;
+        _marketView.Dispose();
+        TabChat.Content = null;
+        TabChat.ClearValue(ForegroundProperty);
+        _marketView = null;
+    }
+
+    private static Brush CreateChatAttentionBrush()
+    {
+        var brush = new SolidColorBrush(Color.FromRgb(240, 154, 58));
+        brush.Freeze();
+        return brush;
+    }
+}
