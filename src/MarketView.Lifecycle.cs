@@ -9,6 +9,8 @@ public partial class MarketView : UserControl, IDisposable
 {
     // The push channel's last reported state, shown under the chat title while not connected.
     private MarketConnectionState _marketState = MarketConnectionState.Connected;
+    // Set once the push channel has connected, so a later Connected is a reconnection.
+    private bool _marketConnectedBefore;
     // The value UnreadAttentionChanged last reported, so it is raised only on a change.
     private bool _unreadAttentionRaised;
 
@@ -24,11 +26,11 @@ public partial class MarketView : UserControl, IDisposable
         _sessionActive = false;
         _market?.SetFocused(false);
         _scriptsTimer?.Stop();
-        _globalReplyAttention = false;
-        foreach (var item in _chatList)
-            item.NeedsAttention = false;
-        ApplyChatsRailBlink();
-        NotifyUnreadAttention();
+        // The tab's highlight goes out; the rows asking for attention keep blinking in the list,
+        // and a new message lights the tab again.
+        ClearGlobalReplyAttention();
+        _unreadAttentionRaised = false;
+        UnreadAttentionChanged?.Invoke(false);
     }
 
     public void Dispose()
@@ -154,12 +156,12 @@ public partial class MarketView : UserControl, IDisposable
                 if (cts.IsCancellationRequested) return;
                 if (newestId == null || string.Equals(channel, _channel, StringComparison.OrdinalIgnoreCase)) continue;
 
-                long known = 0;
-                _lastReadByChannel.TryGetValue(channel, out var lastRead);
-                if (_channelCache.TryGetValue(channel, out var cache))
-                    known = cache.Messages.LastOrDefault(m => m.Id > 0)?.Id ?? 0;
-                known = Math.Max(known, lastRead);
-                if (newestId.Value <= known) continue;
+                // Without a read mark or loaded history there is nothing to compare with.
+                bool hasMark = _lastReadByChannel.TryGetValue(channel, out var lastRead);
+                _channelCache.TryGetValue(channel, out var cache);
+                long known = cache?.Messages.LastOrDefault(m => m.Id > 0)?.Id ?? 0;
+                if (!hasMark && (cache == null || !cache.HistoryLoaded)) continue;
+                if (newestId.Value <= Math.Max(known, lastRead)) continue;
 
                 if (cache != null && cache.HistoryLoaded)
                 {
@@ -170,7 +172,7 @@ public partial class MarketView : UserControl, IDisposable
                 if (last != null)
                     UpdateChatListPreview(channel, last.Sender, last.Body, last.CreatedAt);
                 var item = FindChatItemByChannel(channel);
-                if (item != null && last != null
+                if (item != null && last != null && !(item.NeedsAttention && item.UnreadCount > 0)
                     && !string.Equals(last.Sender, _login, StringComparison.OrdinalIgnoreCase))
                 {
                     item.UnreadCount = Math.Max(1, item.UnreadCount);
@@ -224,8 +226,11 @@ public partial class MarketView : UserControl, IDisposable
         var previous = _marketState;
         _marketState = state;
         ApplyMarketStatus();
-        if (state == MarketConnectionState.Connected && previous == MarketConnectionState.Disconnected
-            && _sessionActive)
+        if (state != MarketConnectionState.Connected || previous == MarketConnectionState.Connected)
+            return;
+        bool reconnected = _marketConnectedBefore;
+        _marketConnectedBefore = true;
+        if (reconnected && _sessionActive)
         {
             if (_stickToBottom)
                 _ = HardReloadActiveChannelAsync("reconnect");

@@ -254,7 +254,10 @@ public partial class MarketView : UserControl, IDisposable
         if (!_channel.StartsWith("dm:", StringComparison.OrdinalIgnoreCase)) return;
         var item = FindChatItemByChannel(_channel);
         if (item == null) return;
-        item.UnreadCount = clear ? 0 : _unreadBelow;
+        int count = clear ? 0 : _unreadBelow;
+        // Called on every scroll step; the rail blink restarts only when the row changed.
+        if (item.UnreadCount == count && !(clear && item.NeedsAttention)) return;
+        item.UnreadCount = count;
         if (clear)
             item.NeedsAttention = false;
         ApplyChatsRailBlink();
@@ -277,13 +280,13 @@ public partial class MarketView : UserControl, IDisposable
             _unreadBelow = 0;
         UpdateJumpDownUi();
         var item = FindChatItemByChannel(_channel);
-        if (item != null)
+        if (item != null && (item.UnreadCount != 0 || item.NeedsAttention))
         {
             item.UnreadCount = 0;
             item.NeedsAttention = false;
+            ApplyChatsRailBlink();
+            NotifyUnreadAttention();
         }
-        ApplyChatsRailBlink();
-        NotifyUnreadAttention();
     }
 
     private void LoadReadPositions()
