@@ -13,8 +13,8 @@ public partial class OperatorMainWindow
 
     /// <summary>
     /// Puts a MarketView into the Chat tab and starts its session; activates it whenever the tab
-    /// is shown and deactivates it when the tab is left. Called from the constructor after the
-    /// Cabinet tab has its view, whose avatar changes reach the chat.
+    /// is shown and deactivates it when the tab is left. The cabinet's avatar changes reach the
+    /// chat's avatars.
     /// </summary>
     partial void InitChatTab()
     {
@@ -22,8 +22,7 @@ public partial class OperatorMainWindow
         TabChat.Content = _marketView;
         _marketView.UnreadAttentionChanged += OnChatUnreadAttentionChanged;
         _marketView.SetSession(_session.Token ?? "", _session.Login ?? "", _settings);
-        if (TabCabinet.Content is CabinetView cabinet)
-            cabinet.AvatarChanged += OnCabinetAvatarChanged;
+        Cabinet.AvatarChanged += OnCabinetAvatarChanged;
         Tabs.SelectionChanged += Tabs_ChatSelectionChanged;
         if (Tabs.SelectedItem == TabChat)
             _marketView.OnActivated();
@@ -58,8 +57,7 @@ public partial class OperatorMainWindow
     partial void DisposeChatTab()
     {
         Tabs.SelectionChanged -= Tabs_ChatSelectionChanged;
-        if (TabCabinet.Content is CabinetView cabinet)
-            cabinet.AvatarChanged -= OnCabinetAvatarChanged;
+        Cabinet.AvatarChanged -= OnCabinetAvatarChanged;
         if (_marketView == null)
             return;
         _marketView.UnreadAttentionChanged -= OnChatUnreadAttentionChanged;

@@ -17,6 +17,7 @@ public static class StandInServer
         app.MapAuth(state);
         app.MapMarket(state);
         app.MapScripts(state);
+        app.MapCabinet(state);
         return app;
     }
 }
