@@ -1,4 +1,5 @@
 using System.IO;
+using GarviRia.Operator.Services;
 using Microsoft.Web.WebView2.Core;
 
 namespace GarviRia.Operator.UI.Browser;
@@ -11,7 +12,7 @@ internal static class BrowserEnvironment
     private const string VipProfileTag = "v9-vip-direct";
 
     /// <summary>
-    /// Profile for media playback through the SOCKS5 proxy.
+    /// Profile for media playback through the SOCKS5 proxy of the settings (direct without one).
     /// </summary>
     private const string MediaProfileTag = "v8-media-socks";
 
@@ -20,15 +21,11 @@ internal static class BrowserEnvironment
     private static readonly SemaphoreSlim VipGate = new(1, 1);
     private static readonly SemaphoreSlim MediaGate = new(1, 1);
 
-    public const string DefaultProxyHost = "203.0.113.10";
-    public const int DefaultProxyPort = 1080;
-
     /// <summary>
-    /// Hosts that bypass the proxy.
+    /// Hosts that bypass the proxy (the proxy's own host is added to them).
     /// </summary>
     private const string ProxyBypassList =
         "<-loopback>;" +
-        $"{DefaultProxyHost};" +
         "google.com;www.google.com;*.google.com;" +
         "google.ru;www.google.ru;*.google.ru;" +
         "*.googleapis.com;*.gstatic.com;*.googleusercontent.com;*.ggpht.com;" +
@@ -72,8 +69,6 @@ internal static class BrowserEnvironment
         }
     }
 
-    public static string ProxyServer => $"socks5://{DefaultProxyHost}:{DefaultProxyPort}";
-
     public static async Task<CoreWebView2Environment> GetVipAsync(CancellationToken ct = default)
     {
         // Double-checked creation: a fast path without the lock, then a second check inside the
@@ -101,7 +96,7 @@ internal static class BrowserEnvironment
 
     /// <summary>
     /// This returns the media profile that uses the proxy, not the direct one. UserDataFolder, by
-    /// contrast, points at the direct profile.
+    /// contrast, points at the direct profile. Without a proxy in the settings it goes direct too.
     /// </summary>
     public static async Task<CoreWebView2Environment> GetAsync(CancellationToken ct = default)
     {
@@ -114,9 +109,13 @@ internal static class BrowserEnvironment
 
             // The bypass list is quoted because it contains semicolons and a leading token in
             // angle brackets.
-            var extra = $"--proxy-server={ProxyServer} " +
-                        $"--proxy-bypass-list=\"{ProxyBypassList}\" " +
-                        CommonBrowserArgs;
+            // The proxy ("host:port") comes from the settings; none means a direct connection.
+            var proxy = AppSettings.Load().MediaProxy?.Trim();
+            var extra = string.IsNullOrEmpty(proxy)
+                ? CommonBrowserArgs
+                : $"--proxy-server=socks5://{proxy} " +
+                  $"--proxy-bypass-list=\"{ProxyBypassList};{proxy.Split(':')[0]}\" " +
+                  CommonBrowserArgs;
 
             var options = new CoreWebView2EnvironmentOptions
             {
