@@ -73,7 +73,7 @@ public partial class MarketView : UserControl, IDisposable
             _hasMoreOlder = cache.HasMoreOlder;
             _hasMoreNewer = cache.HasMoreNewer;
             _stickToBottom = cache.StickToBottom;
-            _unreadBelow = 0;
+            _unreadBelow = cache.UnreadBelow;
         }
 
         UpdateChatTitle();
@@ -173,7 +173,7 @@ public partial class MarketView : UserControl, IDisposable
         var item = FindChatItem(peer);
         if (item == null)
         {
-            item = ChatListItemVm.Dm(peer);
+            item = new ChatListItemVm { Peer = peer, Title = peer };
             item.IsPinned = _pinnedChatKeys.Contains(item.Key);
             var presence = _presence.FirstOrDefault(p => string.Equals(p.Login, peer, StringComparison.OrdinalIgnoreCase));
             item.StatusBrush = presence?.StatusBrush ?? MarketBrushes.OfflineBrush;

@@ -227,6 +227,7 @@ public partial class MarketView : UserControl, IDisposable
         cache.HasMoreOlder = _hasMoreOlder;
         cache.HasMoreNewer = _hasMoreNewer;
         cache.StickToBottom = _stickToBottom;
+        cache.UnreadBelow = _unreadBelow;
         if (_messageScroll != null)
             cache.ScrollOffset = _messageScroll.VerticalOffset;
     }
