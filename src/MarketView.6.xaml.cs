@@ -281,7 +281,7 @@ namespace GarviRia.Operator.UI
                 // to the listed price, then to "?".
                 var gross = result.Gross ?? price ?? "?";
                 PrependTrade(TradeLogVm.Buy(gross, t, seller ?? "?"), lotId: vm.LotId);
-                LoadScriptsRootAsync(applyAnnotate: true);
+                LoadScriptsRootAsync(silent: true);
                 LoadTradesAsync();
             }
             catch (Exception ex) { ShowChatAlert(ex.Message); }

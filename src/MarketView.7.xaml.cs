@@ -39,7 +39,7 @@ namespace GarviRia.Operator.UI
         }
 
         /// <summary>Send file + optional caption.</summary>
-        private async Task UploadAttachedFileAsync(string path, string caption)
+        private async Task UploadAttachedFileAsync(string path, string? caption = null)
         {
             if (_market == null) return;
             // Sends are serialised through the gate so two uploads cannot interleave their list

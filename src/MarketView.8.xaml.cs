@@ -190,7 +190,7 @@ namespace GarviRia.Operator.UI
             {
                 if (!isViewing)
                 {
-                    RegisterIncomingDm(peer, playSound: true);
+                    RegisterIncomingDm(peer, incrementUnread: true);
                     ChatAlertSounds.PlayPrivateMessage();
                 }
                 else EnsureDmTab(peer, false, false);
@@ -464,7 +464,7 @@ namespace GarviRia.Operator.UI
                 _suppressScriptFolderSelect = true;
                 try { SelectFolderInTree(browse); }
                 finally { _suppressScriptFolderSelect = false; }
-                await LoadScriptContentsAsync(browse, forceRebuild: treeChanged);
+                await LoadScriptContentsAsync(browse, force: treeChanged);
                 if (!string.IsNullOrEmpty(keepScript) && _scriptContents.Any(i => string.Equals(i.RelPath, keepScript, StringComparison.OrdinalIgnoreCase)))
                 {
                     ApplyScriptSelection(keepScript);

@@ -386,7 +386,7 @@ public partial class MarketView
         if (refreshTree)
         {
             InvalidateScriptsCache();
-            await LoadScriptsRootAsync(force: true).ConfigureAwait(true);
+            await LoadScriptsRootAsync().ConfigureAwait(true);
         }
         else
         {

@@ -477,7 +477,7 @@ public partial class MarketView
         e.Handled = true;
     }
 
-    private void ShowJoinGroupOverlay(MarketGroupInfo? openHit, string? inviteCode = null)
+    private void ShowJoinGroupOverlay(MarketGroupInfo? openHit = null, string? inviteCode = null)
     {
         TxtJoinInvite.Text = inviteCode ?? "";
         TxtJoinPassword.Password = "";
