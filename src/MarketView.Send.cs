@@ -55,6 +55,8 @@ public partial class MarketView
     /// </summary>
     private void PrependTrade(TradeLogVm trade, long lotId)
     {
+        // TradeLogVm.Buy leaves the lot unset; the row is tied to the bought lot here.
+        trade.LotId = lotId;
         _trades.Insert(0, trade);
         TradeLogList.ScrollIntoView(trade);
     }
