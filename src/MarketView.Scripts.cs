@@ -101,12 +101,17 @@ public partial class MarketView
         {
             await _scripts.DeleteAsync(_token, rel).ConfigureAwait(true);
             // A deleted script (or one inside a deleted folder) can no longer be selected, so the
-            // selection is dropped rather than kept by the reload. A deleted browsed folder is left
-            // to the reload, which falls back to the root when the folder is gone.
+            // selection is dropped rather than kept by the reload; a browsed folder that was deleted
+            // gives way to the deleted item's parent folder.
             if (IsPathAtOrUnder(_selectedScriptRel, rel))
             {
                 _selectedScriptRel = null;
                 TxtSelectedScript.Text = "";
+            }
+            if (IsPathAtOrUnder(_scriptsBrowsePath, rel))
+            {
+                var slash = rel.LastIndexOf('/');
+                _scriptsBrowsePath = slash < 0 ? "" : rel[..slash];
             }
             await ReloadScriptsAfterMutationAsync(refreshTree: isDir).ConfigureAwait(true);
         }
