@@ -392,6 +392,9 @@ public partial class MarketView : System.Windows.Controls.UserControl, IDisposab
                     var vis = canCopyLink ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                     if (MenuCopyGroupLink != null) MenuCopyGroupLink.Visibility = vis;
                     if (MenuCopyGroupCode != null) MenuCopyGroupCode.Visibility = vis;
+                    // Only DM rows can be removed from the list.
+                    if (MenuRemoveDm != null)
+                        MenuRemoveDm.Visibility = !item.IsGlobal && !item.IsGroup ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                     var leaveVis = item.CanLeave ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                     if (MenuLeaveGroup != null) MenuLeaveGroup.Visibility = leaveVis;
                     if (MenuLeaveGroupSep != null) MenuLeaveGroupSep.Visibility = leaveVis;

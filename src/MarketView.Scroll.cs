@@ -44,11 +44,13 @@ public partial class MarketView : UserControl, IDisposable
     private void MessageScroll_ScrollChanged(object sender, ScrollChangedEventArgs e)
     {
         if (_suppressScrollHandler || sender is not ScrollViewer sv) return;
+        // While a channel is being bound, loaded or restored, the offset jumps on its own and
+        // says nothing about where the user wants to be.
+        if (!_scrollPagingEnabled || !_initialHistoryReady)
+            return;
         bool atBottom = sv.ScrollableHeight - sv.VerticalOffset <= ScrollEdgeTolerance;
         if (e.VerticalChange != 0 || e.ViewportHeightChange != 0)
             _stickToBottom = atBottom && !_hasMoreNewer;
-        if (!_scrollPagingEnabled || !_initialHistoryReady)
-            return;
 
         if (e.VerticalChange < 0 && sv.VerticalOffset <= ScrollEdgeTolerance && _hasMoreOlder)
             _ = LoadOlderMessagesAsync();
