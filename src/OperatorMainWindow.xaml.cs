@@ -34,7 +34,7 @@ public partial class OperatorMainWindow : Window
         _cabinetTimer.Start();
         _ = FeedCabinetAsync();
 
-        // ---- Chat tab (TabChat): joined by the chat's own partial file (issue 9). ----
+        InitChatTab();
     }
 
     private async void OnCabinetTimerTick(object? sender, EventArgs e)
@@ -90,11 +90,15 @@ public partial class OperatorMainWindow : Window
         _cabinetTimer.Stop();
         Cabinet.SetSession("", _settings);
 
-        // ---- Chat tab teardown: the chat's partial file (issue 9). ----
+        DisposeChatTab();
 
         var login = new LoginWindow(_settings);
         Application.Current.MainWindow = login;
         login.Show();
         Close();
     }
+
+    // The Chat tab (OperatorMainWindow.Chat.cs, built with MarketView).
+    partial void InitChatTab();
+    partial void DisposeChatTab();
 }
