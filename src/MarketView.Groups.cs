@@ -503,11 +503,12 @@ public partial class MarketView
         {
             var hit = JoinGroupOverlay.Tag as MarketGroupInfo;
             MarketGroupInfo joined;
-            if (hit != null)
+            // A password group found by search is joined by its code with the typed password.
+            if (hit != null && !string.Equals(hit.Access, "password", StringComparison.OrdinalIgnoreCase))
                 joined = await _market.JoinGroupAsync(hit.Id).ConfigureAwait(true);
             else
             {
-                var inv = (TxtJoinInvite.Text ?? "").Trim();
+                var inv = hit?.InviteCode ?? (TxtJoinInvite.Text ?? "").Trim();
                 var pw = TxtJoinPassword.Password ?? "";
                 // At least one of invite code or password is required; a password alone is sent
                 // with an empty code.

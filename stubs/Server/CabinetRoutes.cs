@@ -121,6 +121,8 @@ public static class CabinetRoutes
             if (AdminRefusal(state, ctx) is { } refusal) return refusal;
             lock (state.Gate)
             {
+                // The chat's attachments among the media go too.
+                foreach (var rel in state.StorageMedia.Keys) state.Files.Remove(rel);
                 state.StorageMedia.Clear();
                 state.StoragePreviews.Clear();
                 state.StorageCache.Clear();

@@ -6,7 +6,7 @@ public sealed record CreateLotRequest(string? Channel, string? Title, string? De
 public sealed record EditLotRequest(string? Title, string? Description, string? Price);
 public sealed record ReviewRequest(int Rating, string? Text);
 
-/// <summary>Lots of cloud scripts: offer, view, edit, buy (from the market balance), review; trades and ratings.</summary>
+/// <summary>Lots of cloud scripts: offer, view, edit, buy (from the account balance the cabinet shows), review; trades and ratings.</summary>
 public static class LotRoutes
 {
     private static long? ParsePrice(string? price) =>
@@ -89,11 +89,11 @@ public static class LotRoutes
                 if (!state.Lots.TryGetValue(id, out var lot) || !state.CanAccess(login, lot.Channel)) return NotFound("Нет такого лота");
                 if (lot.Buyer != null) return Results.Conflict(new { error = "Лот уже продан" });
                 if (string.Equals(lot.Seller, login, StringComparison.OrdinalIgnoreCase)) return Bad("Свой лот купить нельзя");
-                long balance = state.MarketBalance.GetValueOrDefault(login);
+                double balance = state.Balances.GetValueOrDefault(login);
                 if (balance < lot.Price) return Results.Json(new { error = "Недостаточно средств" }, statusCode: 402);
                 gross = lot.Price;
-                state.MarketBalance[login] = balance - gross;
-                state.MarketBalance[lot.Seller] = state.MarketBalance.GetValueOrDefault(lot.Seller) + gross;
+                state.Balances[login] = balance - gross;
+                state.Balances[lot.Seller] = state.Balances.GetValueOrDefault(lot.Seller) + gross;
                 lot.Buyer = login;
                 // The buyer gets a copy of the script in the "Покупки" folder.
                 var tree = state.ScriptsOf(login);

@@ -40,8 +40,10 @@ public static class MarketRoutes
         if (m.ReplyToId is { } rid && state.Messages.FirstOrDefault(x => x.Id == rid) is { } r)
             reply = new ReplyDto(r.Id, r.Sender, r.Deleted ? null : r.Body);
         LotDto? lot = m.LotId is { } lid && state.Lots.TryGetValue(lid, out var l) ? Lot(l) : null;
+        // An attachment the admin's storage purge removed is reported as expired.
+        bool expired = m.FileRel is { } rel && !state.Files.ContainsKey(rel);
         return new MessageDto(m.Id, m.Channel, m.Sender, m.Body, m.Kind, m.CreatedAt, m.EditedAt, m.FileRel, m.FileName,
-            m.Deleted, false, m.ReplyToId, reply, lot, Reactions(m));
+            m.Deleted, expired, m.ReplyToId, reply, lot, Reactions(m));
     }
 
     public static List<ReactionDto> Reactions(ChatMessage m) =>
@@ -138,6 +140,8 @@ public static class MarketRoutes
                 if (!state.CanAccess(login, channel)) return Forbidden("Нет доступа к каналу");
                 string rel = $"files/{Guid.NewGuid():N}"[..14] + "_" + name;
                 state.Files[rel] = new StoredFile(ms.ToArray(), ContentTypeOf(name));
+                // Counted in the admin's storage report as media, and deleted by its purge.
+                state.StorageMedia[rel] = state.Files[rel].Data;
                 r = Append(state, new ChatMessage
                 {
                     Id = state.NextMessageId(), Channel = channel, Sender = login, Body = caption ?? name, Kind = "file",
@@ -240,7 +244,7 @@ public static class MarketRoutes
             await state.Push.RunAsync(login, socket, () => new { type = "presence", users = Presence(state) }, ctx.RequestAborted);
         });
 
-        // For tests and trying the market out: an admin puts money on a user's market balance.
+        // For tests and trying the market out: an admin puts money on a user's balance.
         app.MapPost("/api/admin/credit", (HttpContext ctx, CreditRequest req) =>
         {
             if (state.LoginOf(ctx) is not { } login) return Unauthorized();
@@ -248,8 +252,8 @@ public static class MarketRoutes
             if (req.Login is null || !state.Users.ContainsKey(req.Login)) return NotFound("Нет такого пользователя");
             lock (state.Gate)
             {
-                state.MarketBalance[req.Login] = state.MarketBalance.GetValueOrDefault(req.Login) + req.Amount;
-                return Results.Ok(new { login = req.Login, balance = state.MarketBalance[req.Login] });
+                state.Balances[req.Login] = state.Balances.GetValueOrDefault(req.Login) + req.Amount;
+                return Results.Ok(new { login = req.Login, balance = state.Balances[req.Login] });
             }
         });
 

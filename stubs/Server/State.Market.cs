@@ -58,7 +58,7 @@ public sealed record Review(string Seller, string Buyer, long LotId, string LotT
 public sealed record Trade(long LotId, string Title, string Seller, string Buyer, long Gross, string CreatedAt);
 public sealed record StoredFile(byte[] Data, string ContentType);
 
-/// <summary>The market's state: messages, groups, lots, trades, reviews, balances and uploaded files.</summary>
+/// <summary>The market's state: messages, groups, lots, trades, reviews and uploaded files (purchases use the cabinet's Balances).</summary>
 public sealed partial class State
 {
     public List<ChatMessage> Messages { get; } = [];
@@ -79,8 +79,6 @@ public sealed partial class State
 
     public List<Trade> Trades { get; } = [];
     public List<Review> Reviews { get; } = [];
-    /// <summary>Market balances by login; everyone starts at 0 (POST /api/admin/credit adds).</summary>
-    public Dictionary<string, long> MarketBalance { get; } = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Uploaded attachments and group media by relative path.</summary>
     public Dictionary<string, StoredFile> Files { get; } = new(StringComparer.OrdinalIgnoreCase);
 

@@ -64,7 +64,8 @@ public sealed class ScriptTree
     public string? Move(string src, string dst)
     {
         if (src == "" || !Exists(src)) return "Нет такого файла или папки";
-        if (dst == "" || Exists(dst)) return "Такое имя уже занято";
+        // A change of letter case only is a rename too, though the names compare equal.
+        if (dst == "" || (Exists(dst) && !string.Equals(dst, src, StringComparison.OrdinalIgnoreCase))) return "Такое имя уже занято";
         if (!IsDir(ParentOf(dst))) return "Нет папки назначения";
         if (dst.StartsWith(src + "/", StringComparison.OrdinalIgnoreCase)) return "Нельзя переместить папку в саму себя";
         foreach (var key in Subtree(src))

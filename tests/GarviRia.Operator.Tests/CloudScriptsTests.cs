@@ -60,6 +60,18 @@ public sealed class CloudScriptsTests(StandInFixture server)
     }
 
     [Fact]
+    public async Task RenameThatOnlyChangesLetterCaseIsAccepted()
+    {
+        var scripts = new CloudScriptsHttpClient(server.Settings());
+        string token = await server.TokenAsync("admin");
+
+        await scripts.RenameAsync(token, "Фарм", "фарм");
+
+        Assert.Equal("hello.gfl:gfl,Торговля:dir,фарм:dir", Names(await scripts.ListAsync(token, "")));
+        Assert.Equal("farm_basic.gfl:gfl,farm_night.gfl:gfl", Names(await scripts.ListAsync(token, "фарм")));
+    }
+
+    [Fact]
     public async Task ListingAMissingFolderThrowsNotFound()
     {
         var scripts = new CloudScriptsHttpClient(server.Settings());
