@@ -10,12 +10,8 @@ public sealed partial class State
 {
     public const double HourlyRate = 12.5;
 
-    public Dictionary<string, double> Balances { get; } = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ["operator"] = 250,
-        ["buyer"] = 40,
-        ["chatadmin"] = 0,
-    };
+    /// <summary>Every balance starts at zero (unpaid); only an admin's /api/admin/credit adds to it.</summary>
+    public Dictionary<string, double> Balances { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     public Dictionary<string, List<Pc>> Pcs { get; } = SeedPcs();
 

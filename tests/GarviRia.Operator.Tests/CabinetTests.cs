@@ -60,11 +60,14 @@ public sealed class CabinetTests(StandInFixture server)
     {
         var auth = new AuthService(server.Settings());
         string op = await server.TokenAsync("operator");
+        var unpaid = await auth.GetAccountStatusAsync(op);
+        await server.CreditAsync("operator", 250);
 
         var status = await auth.GetAccountStatusAsync(op);
         var pcs = await auth.GetComputersAsync(op);
         var admin = await auth.GetAccountStatusAsync(await server.TokenAsync("admin"));
 
+        Assert.Equal(0, unpaid!.Balance);
         Assert.False(status!.IsAdmin);
         Assert.Equal(250, status.Balance);
         Assert.Equal(12.5, status.HourlyRate);

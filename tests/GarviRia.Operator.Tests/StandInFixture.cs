@@ -1,3 +1,5 @@
+using System.Net.Http;
+using System.Net.Http.Json;
 using GarviRia.Operator.Services;
 using GarviRia.StandIn;
 using Microsoft.AspNetCore.Builder;
@@ -23,6 +25,14 @@ public sealed class StandInFixture : IAsyncLifetime
     public async Task DisposeAsync()
     {
         if (_app != null) await _app.DisposeAsync();
+    }
+
+    /// <summary>Puts money on a user's balance through the admin's credit route (balances start at zero).</summary>
+    public async Task CreditAsync(string login, double amount)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(BaseUrl) };
+        http.DefaultRequestHeaders.Authorization = new("Bearer", await TokenAsync("admin"));
+        (await http.PostAsJsonAsync("api/admin/credit", new { login, amount })).EnsureSuccessStatusCode();
     }
 
     public async Task<string> TokenAsync(string login)
