@@ -202,12 +202,44 @@ internal sealed class MessageVm : INotifyPropertyChanged
     public Visibility DownloadVisibility { get; init; } = Visibility.Collapsed;
 
     public long LotId { get; init; }
-    public string? LotTitle { get; set; }
-    public string? LotDescription { get; set; }
+    private string? _lotTitle;
+    private string? _lotDescription;
+    private string? _lotSeller;
+
+    /// <summary>Raise on change: the lot card overlay refreshes them on a bound bubble.</summary>
+    public string? LotTitle
+    {
+        get => _lotTitle;
+        set
+        {
+            if (_lotTitle == value) return;
+            _lotTitle = value;
+            OnPropertyChanged();
+        }
+    }
+    public string? LotDescription
+    {
+        get => _lotDescription;
+        set
+        {
+            if (_lotDescription == value) return;
+            _lotDescription = value;
+            OnPropertyChanged();
+        }
+    }
     public string? LotPrice { get; set; }
     public string LotPriceDisplay { get; set; } = "";
     public string LotAudience { get; init; } = "";
-    public string? LotSeller { get; set; }
+    public string? LotSeller
+    {
+        get => _lotSeller;
+        set
+        {
+            if (_lotSeller == value) return;
+            _lotSeller = value;
+            OnPropertyChanged();
+        }
+    }
 
     private string? _lotStatus;
 
