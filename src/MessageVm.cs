@@ -1295,6 +1295,7 @@ internal sealed class MessageVm : INotifyPropertyChanged
         OnPropertyChanged(nameof(AnimatedEmojiVisibility));
         OnPropertyChanged(nameof(LinkPreviewVisibility));
         OnPropertyChanged(nameof(MediaCaptionVisibility));
+        OnPropertyChanged(nameof(LotTimeVisibility));
     }
 
     /// <summary>
