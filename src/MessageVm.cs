@@ -1296,6 +1296,8 @@ internal sealed class MessageVm : INotifyPropertyChanged
         OnPropertyChanged(nameof(LinkPreviewVisibility));
         OnPropertyChanged(nameof(MediaCaptionVisibility));
         OnPropertyChanged(nameof(LotTimeVisibility));
+        OnPropertyChanged(nameof(LinkTitleVisibility));
+        OnPropertyChanged(nameof(LinkDurationVisibility));
     }
 
     /// <summary>
