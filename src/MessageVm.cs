@@ -609,7 +609,7 @@ internal sealed class MessageVm : INotifyPropertyChanged
             MediaCaption = caption,
             LinkTitle = isLink ? title : "",
             CardBrush = MarketBrushes.OwnBubbleBrush,
-            BubbleAlign = HorizontalAlignment.Right,
+            BubbleAlign = HorizontalAlignment.Left,
             AvatarLetter = AvatarHelper.LettersFor(sender),
             AvatarBrush = AvatarHelper.BrushFor(sender),
             AvatarImage = AvatarHelper.GetBestAvatar(sender, 128),
