@@ -183,9 +183,6 @@ namespace GarviRia.Operator.UI
             bool isActive = string.Equals(msg.Channel, _channel, StringComparison.OrdinalIgnoreCase);
             bool isViewing = isActive && IsVisible && _sessionActive && !_hasMoreNewer;
 
-            // Preview обновлять ВСЕГДА (сообщение могло прийти в чат, который сейчас скрыт).
-            UpdateChatListPreview(msg.Channel, msg.Sender, msg.Body, msg.CreatedAt);
-
             if (isDmToMe)
             {
                 if (!isViewing)
@@ -216,6 +213,10 @@ namespace GarviRia.Operator.UI
                     NotifyUnreadAttention();
                 }
             }
+
+            // Preview обновлять ВСЕГДА (сообщение могло прийти в чат, который сейчас скрыт).
+            // After the DM branch above, which adds the row of a new or removed peer.
+            UpdateChatListPreview(msg.Channel, msg.Sender, msg.Body, msg.CreatedAt);
 
             if (!isActive)
             {

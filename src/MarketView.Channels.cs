@@ -62,8 +62,10 @@ public partial class MarketView : UserControl, IDisposable
         var cache = GetOrCreateChannelCache(channel);
         if (!same)
         {
-            // A pending loads of the old channel see a new generation and drop their page.
+            // A pending loads of the old channel see a new generation and drop their page; their
+            // finally then leaves _loadingMessages alone, so it is cleared here.
             _loadGen++;
+            _loadingMessages = false;
             _loadingOlder = false;
             _loadingNewer = false;
             // Reply and edit bars belong to a message of the channel being left.
@@ -238,6 +240,10 @@ public partial class MarketView : UserControl, IDisposable
         }
         SyncChatListPresence();
         ApplyChatsRailBlink();
+        // The open chat's header was set before the groups came: the Global or group title
+        // colour and the edit button (CanEdit) follow the server's rows.
+        UpdateChatTitle();
+        ApplyMarketStatus();
 
         // Recently opened chats are fetched first.
         var channels = _chatList
@@ -290,6 +296,9 @@ public partial class MarketView : UserControl, IDisposable
             cache.HasMoreOlder = hasMore;
             cache.HasMoreNewer = false;
             cache.StickToBottom = true;
+            // As after every other page, the new rows' previews and link cards are loaded; a later
+            // switch to the cached channel does not load them.
+            _ = LoadMediaPreviewsAsync(added);
 
             var last = page.LastOrDefault(m => !string.Equals(m.Kind, "system", StringComparison.OrdinalIgnoreCase));
             if (last != null)

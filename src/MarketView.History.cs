@@ -61,10 +61,14 @@ public partial class MarketView : UserControl, IDisposable
             try
             {
                 await ScrollMessagesToEndAfterLayoutAsync().ConfigureAwait(true);
-                if (switchGen != _channelSwitchGen) return;
-                if (IsVisible && _sessionActive)
-                    MarkChannelReadToEnd();
-                RecalcUnreadBelow();
+                // A switch meanwhile owns the read mark and the jump-down state; the page's
+                // previews and avatars below are still loaded.
+                if (switchGen == _channelSwitchGen)
+                {
+                    if (IsVisible && _sessionActive)
+                        MarkChannelReadToEnd();
+                    RecalcUnreadBelow();
+                }
             }
             finally
             {
@@ -82,6 +86,8 @@ public partial class MarketView : UserControl, IDisposable
             if (gen == _loadGen)
             {
                 _loadingMessages = false;
+                // A restore cut short by this load's switch left read syncing off for it.
+                _suppressReadSync = false;
                 if (string.Equals(_pendingSwitchKey, channel, StringComparison.OrdinalIgnoreCase))
                     _pendingSwitchKey = null;
                 _scrollPagingEnabled = true;
@@ -245,5 +251,9 @@ public partial class MarketView : UserControl, IDisposable
         if (vm.Id > 0 && cache.Messages.Any(m => m.Id == vm.Id)) return;
         InsertSorted(cache.Messages, vm);
         ApplyTelegramGrouping(cache.Messages);
+        // The row's preview and link card load now, as for a message shown live; showing the
+        // cached channel later loads nothing.
+        _ = EnsureMediaPreviewAsync(vm);
+        _ = EnsureLinkMetaAsync(vm);
     }
 }
