@@ -220,6 +220,7 @@ public partial class MarketView : UserControl, IDisposable
     /// Shows the push channel's state under the chat title. When it comes back after a drop,
     /// messages missed meanwhile are fetched: the open chat is reloaded if it follows the
     /// bottom, otherwise its window is marked as not the newest so scrolling down fetches them.
+    /// This holds while the tab is hidden too: returning to it reuses the open chat's cache.
     /// </summary>
     private void OnMarketStatusChanged(MarketConnectionState state)
     {
@@ -230,7 +231,7 @@ public partial class MarketView : UserControl, IDisposable
             return;
         bool reconnected = _marketConnectedBefore;
         _marketConnectedBefore = true;
-        if (reconnected && _sessionActive)
+        if (reconnected)
         {
             if (_stickToBottom)
                 _ = HardReloadActiveChannelAsync("reconnect");
