@@ -8,8 +8,8 @@ public partial class MarketView : UserControl, IDisposable
 {
     /// <summary>
     /// Loads the channel's newest page into its cache. With <paramref name="replace"/> the
-    /// server messages already cached are replaced by the page (local pending and failed ones
-    /// stay at the end); otherwise the page is merged in by id. The result is dropped when the
+    /// server messages already cached are replaced by the page (local pending and failed ones,
+    /// and those newer than the page, stay at the end); otherwise the page is merged in by id. The result is dropped when the
     /// channel was switched or reloaded meanwhile (_loadGen, _initEpoch).
     /// </summary>
     private async Task LoadFirstPageAsync(string channel, bool replace, int switchGen)
@@ -20,7 +20,7 @@ public partial class MarketView : UserControl, IDisposable
         _loadingMessages = true;
         try
         {
-            var (page, hasMore, _) = await _market.GetMessagesPageAsync(channel, null, null, PageSize).ConfigureAwait(true);
+            var (page, hasMore, newestId) = await _market.GetMessagesPageAsync(channel, null, null, PageSize).ConfigureAwait(true);
             if (gen != _loadGen || epoch != _initEpoch
                 || !string.Equals(channel, _channel, StringComparison.OrdinalIgnoreCase))
                 return;
@@ -33,8 +33,10 @@ public partial class MarketView : UserControl, IDisposable
                     .Select(info => MessageVm.From(info, _login!, _settings!))
                     .ToList();
                 added.AddRange(rows);
-                // Optimistic rows that the server has not confirmed yet are not in the page.
-                rows.AddRange(_messages.Where(m => m.IsLocalOnly));
+                // Optimistic rows that the server has not confirmed yet are not in the page, nor
+                // are the ones pushed live (or confirmed) after the page was taken.
+                long newest = newestId ?? 0;
+                rows.AddRange(_messages.Where(m => m.IsLocalOnly || m.Id > newest));
                 _messages.ReplaceAll(rows);
                 ReorderMessagesInPlace();
             }
