@@ -9,8 +9,9 @@ public partial class MarketView : UserControl, IDisposable
     /// <summary>
     /// Loads the channel's newest page into its cache. With <paramref name="replace"/> the
     /// server messages already cached are replaced by the page (local pending and failed ones,
-    /// and those newer than the page, stay at the end); otherwise the page is merged in by id. The result is dropped when the
-    /// channel was switched or reloaded meanwhile (_loadGen, _initEpoch).
+    /// and those newer than the page, stay at the end); otherwise the page is merged in by id.
+    /// The result is dropped when the channel was switched or reloaded meanwhile (_loadGen,
+    /// _initEpoch).
     /// </summary>
     private async Task LoadFirstPageAsync(string channel, bool replace, int switchGen)
     {
