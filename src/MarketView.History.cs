@@ -8,9 +8,10 @@ public partial class MarketView : UserControl, IDisposable
 {
     /// <summary>
     /// Loads the channel's newest page into its cache. With <paramref name="replace"/> the
-    /// server messages already cached are replaced by the page (local pending and failed ones
-    /// stay at the end); otherwise the page is merged in by id. The result is dropped when the
-    /// channel was switched or reloaded meanwhile (_loadGen, _initEpoch).
+    /// server messages already cached are replaced by the page (local pending and failed ones,
+    /// and those newer than the page, stay at the end); otherwise the page is merged in by id.
+    /// The result is dropped when the channel was switched or reloaded meanwhile (_loadGen,
+    /// _initEpoch).
     /// </summary>
     private async Task LoadFirstPageAsync(string channel, bool replace, int switchGen)
     {
@@ -20,7 +21,7 @@ public partial class MarketView : UserControl, IDisposable
         _loadingMessages = true;
         try
         {
-            var (page, hasMore, _) = await _market.GetMessagesPageAsync(channel, null, null, PageSize).ConfigureAwait(true);
+            var (page, hasMore, newestId) = await _market.GetMessagesPageAsync(channel, null, null, PageSize).ConfigureAwait(true);
             if (gen != _loadGen || epoch != _initEpoch
                 || !string.Equals(channel, _channel, StringComparison.OrdinalIgnoreCase))
                 return;
@@ -33,8 +34,10 @@ public partial class MarketView : UserControl, IDisposable
                     .Select(info => MessageVm.From(info, _login!, _settings!))
                     .ToList();
                 added.AddRange(rows);
-                // Optimistic rows that the server has not confirmed yet are not in the page.
-                rows.AddRange(_messages.Where(m => m.IsLocalOnly));
+                // Optimistic rows that the server has not confirmed yet are not in the page, nor
+                // are the ones pushed live (or confirmed) after the page was taken.
+                long newest = newestId ?? 0;
+                rows.AddRange(_messages.Where(m => m.IsLocalOnly || m.Id > newest));
                 _messages.ReplaceAll(rows);
                 ReorderMessagesInPlace();
             }
@@ -61,10 +64,14 @@ public partial class MarketView : UserControl, IDisposable
             try
             {
                 await ScrollMessagesToEndAfterLayoutAsync().ConfigureAwait(true);
-                if (switchGen != _channelSwitchGen) return;
-                if (IsVisible && _sessionActive)
-                    MarkChannelReadToEnd();
-                RecalcUnreadBelow();
+                // A switch meanwhile owns the read mark and the jump-down state; the page's
+                // previews and avatars below are still loaded.
+                if (switchGen == _channelSwitchGen)
+                {
+                    if (IsVisible && _sessionActive)
+                        MarkChannelReadToEnd();
+                    RecalcUnreadBelow();
+                }
             }
             finally
             {
@@ -82,6 +89,8 @@ public partial class MarketView : UserControl, IDisposable
             if (gen == _loadGen)
             {
                 _loadingMessages = false;
+                // A restore cut short by this load's switch left read syncing off for it.
+                _suppressReadSync = false;
                 if (string.Equals(_pendingSwitchKey, channel, StringComparison.OrdinalIgnoreCase))
                     _pendingSwitchKey = null;
                 _scrollPagingEnabled = true;
@@ -245,5 +254,9 @@ public partial class MarketView : UserControl, IDisposable
         if (vm.Id > 0 && cache.Messages.Any(m => m.Id == vm.Id)) return;
         InsertSorted(cache.Messages, vm);
         ApplyTelegramGrouping(cache.Messages);
+        // The row's preview and link card load now, as for a message shown live; showing the
+        // cached channel later loads nothing.
+        _ = EnsureMediaPreviewAsync(vm);
+        _ = EnsureLinkMetaAsync(vm);
     }
 }
