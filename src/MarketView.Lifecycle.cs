@@ -248,7 +248,12 @@ public partial class MarketView : UserControl, IDisposable
     private void ApplyMarketStatus()
     {
         if (TxtChatSubtitle == null) return;
-        TxtChatSubtitle.Text = _marketState == MarketConnectionState.Connected ? "" : _marketState.ToString();
+        TxtChatSubtitle.Text = _marketState switch
+        {
+            MarketConnectionState.Connecting => "Подключение…",
+            MarketConnectionState.Disconnected => "Нет соединения с сервером",
+            _ => "",
+        };
     }
 
     // ── Участники и список чатов ──────────────────────────────────────────
