@@ -220,7 +220,9 @@ public partial class MarketView
     {
         if (_market == null || string.IsNullOrEmpty(_token)) return false;
         if (_voiceRecorder != null || _voiceSending) return false;
-        if (AnyMarketOverlayOpen()) return false;
+        // The drop overlay this drag has already shown is not another overlay in the way; counting
+        // it would turn every later DragOver, and so the drop itself, into a refusal.
+        if (!_chatDropActive && AnyMarketOverlayOpen()) return false;
         return true;
     }
 
