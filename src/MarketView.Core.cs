@@ -243,6 +243,13 @@ public partial class MarketView : UserControl, IDisposable
     private async void BtnVoice_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         e.Handled = true;
+        // The mic holds the mouse while recording, so the voice bar's cancel is reached by
+        // releasing over it.
+        if (BtnVoiceCancel.InputHitTest(e.GetPosition(BtnVoiceCancel)) != null)
+        {
+            BtnVoiceCancel_Click(BtnVoiceCancel, e);
+            return;
+        }
         await FinishVoiceRecordingAsync(send: true);
     }
 
