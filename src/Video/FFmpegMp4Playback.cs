@@ -490,8 +490,10 @@ public sealed unsafe class FFmpegMp4Playback : IDisposable
         _sws = sws_getCachedContext(_sws, _vframe->width, _vframe->height, (AVPixelFormat)_vframe->format,
             w, h, AVPixelFormat.AV_PIX_FMT_BGRA, SWS_BILINEAR, null, null, null);
         var buf = reuse?.Length == w * h * 4 ? reuse : new byte[w * h * 4];
+        // sws_scale reads four plane pointers and strides from dst; BGRA uses only the first.
         fixed (byte* p = buf)
-            sws_scale(_sws, _vframe->data.ToArray(), _vframe->linesize.ToArray(), 0, _vframe->height, new[] { p }, new[] { w * 4 });
+            sws_scale(_sws, _vframe->data.ToArray(), _vframe->linesize.ToArray(), 0, _vframe->height,
+                new byte*[] { p, null, null, null }, new[] { w * 4, 0, 0, 0 });
         return buf;
     }
 
