@@ -98,6 +98,18 @@ public partial class OperatorMainWindow : Window
         Close();
     }
 
+    /// <summary>
+    /// Closing the window ends the session as logging out does (which has done this already): the
+    /// feed stops and the chat lets go of its push channel and of the microphone, whose capture
+    /// thread would otherwise keep the process alive after the last window.
+    /// </summary>
+    protected override void OnClosed(EventArgs e)
+    {
+        _cabinetTimer.Stop();
+        DisposeChatTab();
+        base.OnClosed(e);
+    }
+
     // The Chat tab (OperatorMainWindow.Chat.cs, built with MarketView).
     partial void InitChatTab();
     partial void DisposeChatTab();
