@@ -93,7 +93,7 @@ public sealed class RemoteCursorController
 
             // A shape is accepted only when the payload holds at least width*height*4 bytes of
             // BGRA; otherwise the previous image stays.
-            if (cw > 0 && ch > 0 && dataLen >= cw * ch * 4)
+            if (cw > 0 && ch > 0 && dataLen >= (long)cw * ch * 4)
             {
                 byte[] pixels = new byte[cw * ch * 4];
                 System.Array.Copy(data, offset, pixels, 0, pixels.Length);
