@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
+using GarviRia.Operator.Core;
 using GarviRia.Operator.UI.Browser;
 
 namespace GarviRia.Operator.UI;
@@ -308,12 +309,5 @@ public partial class MarketView : UserControl, IDisposable
         catch { }
     }
 
-    private string ReadPositionsPath()
-    {
-        var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "GarviRia", "Operator");
-        Directory.CreateDirectory(dir);
-        return Path.Combine(dir, "market_read_positions.json");
-    }
+    private string ReadPositionsPath() => Path.Combine(AppPaths.DataDirectory, "market_read_positions.json");
 }
