@@ -14,23 +14,17 @@ public partial class MarketView
 {
     private ContextMenu BuildScriptContextMenu(ScriptBrowserItem item)
     {
+        // A folder gets the folder tree's menu (copy, rename, delete); a file gets rename and delete.
+        if (item.IsDir)
+            return BuildFolderContextMenu(item.RelPath, isRoot: false);
+
         var menu = new ContextMenu();
         var relPath = item.RelPath;
-        var isDir = item.IsDir;
-
-        // Only folders can be copied, as in the folder tree's menu; a file gets rename and delete.
-        if (isDir)
-        {
-            var copyItem = new MenuItem { Header = Loc.Get("StrMarketScriptCopy"), Icon = TgMenuIcon("⧉") };
-            copyItem.Click += async (_, _) => await ScriptCopyFolderAsync(relPath).ConfigureAwait(true);
-            menu.Items.Add(copyItem);
-        }
-
         var renameItem = new MenuItem { Header = Loc.Get("StrMarketScriptRename"), Icon = TgMenuIcon("✎") };
-        renameItem.Click += (_, _) => ScriptRenamePathAsync(relPath, isDir);
+        renameItem.Click += (_, _) => ScriptRenamePathAsync(relPath, isDir: false);
 
         var deleteItem = new MenuItem { Header = Loc.Get("StrMarketScriptDelete"), Icon = TgMenuGlyph("\uE74D") };
-        deleteItem.Click += (_, _) => ScriptDeletePathAsync(relPath, isDir);
+        deleteItem.Click += (_, _) => ScriptDeletePathAsync(relPath, isDir: false);
 
         menu.Items.Add(renameItem);
         menu.Items.Add(deleteItem);
