@@ -2,7 +2,7 @@ namespace GarviRia.Operator.UI;
 
 /// <summary>
 /// One channel's loaded history and where the user was in it, so returning to the channel neither
-/// reloads the history nor loses the scroll position, the anchor and the jump-down counter.
+/// reloads the history nor loses the scroll position and the jump-down counter.
 /// </summary>
 internal sealed class ChannelCache
 {
@@ -23,9 +23,6 @@ internal sealed class ChannelCache
 
     /// <summary>The list's vertical offset when the channel was left.</summary>
     public double ScrollOffset { get; set; }
-
-    /// <summary>The message at the top of the view when the channel was left (0 for none).</summary>
-    public long AnchorMessageId { get; set; }
 
     /// <summary>Unread messages below the view, shown on the jump-down button.</summary>
     public int UnreadBelow { get; set; }

@@ -14,10 +14,6 @@ public partial class MarketView
 {
     private ContextMenu BuildScriptContextMenu(ScriptBrowserItem item)
     {
-        // A folder gets the folder tree's menu (copy, rename, delete); a file gets rename and delete.
-        if (item.IsDir)
-            return BuildFolderContextMenu(item.RelPath, isRoot: false);
-
         var menu = new ContextMenu();
         var relPath = item.RelPath;
         var renameItem = new MenuItem { Header = Loc.Get("StrMarketScriptRename"), Icon = TgMenuIcon("✎") };
