@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 
 namespace GarviRia.Operator.UI;
@@ -16,6 +17,12 @@ public partial class OperatorMainWindow
     /// is shown and deactivates it when the tab is left. The cabinet's avatar changes reach the
     /// chat's avatars.
     /// </summary>
+    /// <remarks>
+    /// The chat runs from sign-in, whichever tab is shown: it is activated once here (connecting
+    /// the push channel and warming the chat list) and, unless the Chat tab is the one shown,
+    /// deactivated at once (push channel up, not focused). So a DM or reply that arrives while
+    /// the operator stays on the Cabinet sounds, gets its row and lights the Chat tab.
+    /// </remarks>
     partial void InitChatTab()
     {
         _marketView = new MarketView();
@@ -24,8 +31,17 @@ public partial class OperatorMainWindow
         _marketView.SetSession(_session.Token ?? "", _session.Login ?? "", _settings);
         Cabinet.AvatarChanged += OnCabinetAvatarChanged;
         Tabs.SelectionChanged += Tabs_ChatSelectionChanged;
-        if (Tabs.SelectedItem == TabChat)
-            _marketView.OnActivated();
+        _marketView.OnActivated();
+        if (Tabs.SelectedItem != TabChat)
+            _marketView.OnDeactivated();
+    }
+
+    /// <summary>F5 reloads the open chat; RefreshMessages does nothing while the Chat tab isn't shown.</summary>
+    protected override void OnPreviewKeyDown(KeyEventArgs e)
+    {
+        base.OnPreviewKeyDown(e);
+        if (e.Key == Key.F5)
+            _marketView?.RefreshMessages();
     }
 
     private void Tabs_ChatSelectionChanged(object sender, SelectionChangedEventArgs e)
