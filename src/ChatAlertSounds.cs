@@ -92,12 +92,14 @@ namespace GarviRia.Operator.UI
                         DesiredLatency = 80
                     };
                     // The handler takes the gate itself because PlaybackStopped can arrive outside
-                    // the lock held here.
-                    _waveOut.PlaybackStopped += (_, _) =>
+                    // the lock held here. It releases only its own player: a stopped sound's event
+                    // can arrive after the next sound has started.
+                    _waveOut.PlaybackStopped += (s, _) =>
                     {
                         lock (Gate)
                         {
-                            StopLocked();
+                            if (ReferenceEquals(s, _waveOut))
+                                StopLocked();
                         }
                     };
                     _waveOut.Init(_waveStream);

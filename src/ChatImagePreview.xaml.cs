@@ -349,11 +349,14 @@ namespace GarviRia.Operator.UI
                 Img.Source = StaticSource;
             }
 
+            // A superseded load may have left the busy overlay up; this load shows it again only
+            // while it resolves the file.
+            Busy.Visibility = Visibility.Collapsed;
+
             // A non-GIF with a static source is finished; a GIF goes on to load the file even when
             // a static source is set.
             if (!_isGif)
             {
-                Busy.Visibility = Visibility.Collapsed;
                 if (StaticSource != null)
                 {
                     return;
@@ -393,6 +396,13 @@ namespace GarviRia.Operator.UI
 
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
             {
+                // Nothing to show for this item: a recycled control must not keep the previous
+                // item's picture.
+                if (StaticSource == null)
+                {
+                    Img.Source = null;
+                }
+
                 return;
             }
 

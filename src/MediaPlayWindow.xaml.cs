@@ -407,6 +407,8 @@ namespace GarviRia.Operator.UI
             {
                 StopAudioEngine();
                 _naudioOwnsSound = false;
+                // MediaOpened muted the MediaElement for NAudio; it takes the sound back here.
+                ApplyVolume();
                 return false;
             }
         }

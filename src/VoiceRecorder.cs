@@ -25,6 +25,11 @@ internal sealed class VoiceRecorder : IDisposable
     private long _bytesWritten;
     private float _peak;
     private WaveFormat? _writeFormat;
+    /// <summary>
+    /// The capture thread writes under it, so Stop and Cancel on the UI thread never close the
+    /// writer in the middle of a buffer.
+    /// </summary>
+    private readonly object _writeGate = new();
 
     public bool IsRecording => _recording;
     public TimeSpan Elapsed => _recording ? DateTime.UtcNow - _startedUtc : TimeSpan.Zero;
@@ -142,33 +147,37 @@ internal sealed class VoiceRecorder : IDisposable
 
     /// <summary>
     /// Runs on the capture thread. Any exception is swallowed so that one bad buffer does not end
-    /// the session.
+    /// the session. Buffers still arriving after Stop cleared _recording are written while the
+    /// writer is open, so the tail of the speech is kept.
     /// </summary>
     private void OnDataAvailable(object? sender, WaveInEventArgs e)
     {
-        if (!_recording || _writer is null || _capture is null || e.BytesRecorded <= 0) return;
-
-        try
+        lock (_writeGate)
         {
-            var capFmt = _capture.WaveFormat;
+            if (_writer is null || _capture is null || e.BytesRecorded <= 0) return;
 
-            if (capFmt.Encoding == WaveFormatEncoding.IeeeFloat)
-                WriteFloatAsPcm16(e.Buffer, e.BytesRecorded, capFmt.Channels);
-            else if (capFmt.BitsPerSample == 16 && capFmt.Encoding == WaveFormatEncoding.Pcm)
-                WritePcm16Gained(e.Buffer, e.BytesRecorded);
-            else if (capFmt.BitsPerSample == 32 && capFmt.Encoding == WaveFormatEncoding.Pcm)
-                WritePcm32AsPcm16(e.Buffer, e.BytesRecorded);
-            else
+            try
             {
-                // Formats that are not recognised are written raw, so their bytes may not match
-                // the 16-bit header.
-                _writer.Write(e.Buffer, 0, e.BytesRecorded);
-                _bytesWritten += e.BytesRecorded;
+                var capFmt = _capture.WaveFormat;
+
+                if (capFmt.Encoding == WaveFormatEncoding.IeeeFloat)
+                    WriteFloatAsPcm16(e.Buffer, e.BytesRecorded, capFmt.Channels);
+                else if (capFmt.BitsPerSample == 16 && capFmt.Encoding == WaveFormatEncoding.Pcm)
+                    WritePcm16Gained(e.Buffer, e.BytesRecorded);
+                else if (capFmt.BitsPerSample == 32 && capFmt.Encoding == WaveFormatEncoding.Pcm)
+                    WritePcm32AsPcm16(e.Buffer, e.BytesRecorded);
+                else
+                {
+                    // Formats that are not recognised are written raw, so their bytes may not match
+                    // the 16-bit header.
+                    _writer.Write(e.Buffer, 0, e.BytesRecorded);
+                    _bytesWritten += e.BytesRecorded;
+                }
             }
-        }
-        catch
-        {
-            // keep recording
+            catch
+            {
+                // keep recording
+            }
         }
     }
 
@@ -248,7 +257,9 @@ internal sealed class VoiceRecorder : IDisposable
 
     private void OnRecordingStopped(object? sender, StoppedEventArgs e)
     {
-        _ = e.Exception;
+        // A device that failed mid-recording ends it: IsRecording turns false, and Stop hands back
+        // no file for the cut-off recording (Cancel or Dispose deletes it).
+        if (e.Exception != null) _recording = false;
         FlushWriter();
     }
 
@@ -258,17 +269,20 @@ internal sealed class VoiceRecorder : IDisposable
     /// </summary>
     private void FlushWriter()
     {
-        try
+        lock (_writeGate)
         {
-            _writer?.Flush();
-            _writer?.Dispose();
-        }
-        catch
-        {
-            // ignore
-        }
+            try
+            {
+                _writer?.Flush();
+                _writer?.Dispose();
+            }
+            catch
+            {
+                // ignore
+            }
 
-        _writer = null;
+            _writer = null;
+        }
     }
 
     private void DisposeDevices()

@@ -311,10 +311,12 @@ public partial class LinkEmbedView : UserControl
         if (string.IsNullOrEmpty(url)) return;
 
         // The pane is blanked and _loadedUrl cleared so that only the pop-out plays and closing it
-        // reloads the pane.
+        // reloads the pane. The generation is bumped after the previous pop-out closes, so the
+        // pane reload its Closed handler started is abandoned instead of playing beside the new one.
         try { _popout?.Close(); } catch { }
         try { Web.CoreWebView2?.Navigate("about:blank"); } catch { }
         _loadedUrl = "";
+        _loadGen++;
 
         string title = "";
         // The title is read by reflection, so any DataContext with a string LinkTitle property
