@@ -130,6 +130,12 @@ public partial class CabinetView : UserControl
         _token    = token;
         _settings = settings;
         _auth     = new AuthService(settings);
+        // The market service keeps the settings it was made with, so new settings need a new one.
+        if (settingsChanged)
+        {
+            _market?.Dispose();
+            _market = null;
+        }
         EnsureMarketSession();
         // The avatar reloads when the server settings or token change, or when no avatar has been
         // bound yet.
@@ -497,23 +503,12 @@ public partial class CabinetView : UserControl
 
         if (dlg.ShowDialog() != true) return;
 
+        string uploadPath = dlg.FileName;
         try
         {
             BtnUploadAvatar.IsEnabled = false;
-            string uploadPath = PrepareAvatarUpload(dlg.FileName);
+            uploadPath = PrepareAvatarUpload(dlg.FileName);
             await _auth.UploadAvatarAsync(_token, uploadPath);
-            // Only the temporary file made by PrepareAvatarUpload is deleted, never the user's
-            // chosen file; a failed delete is ignored.
-            if (!string.Equals(uploadPath, dlg.FileName, StringComparison.OrdinalIgnoreCase) && File.Exists(uploadPath))
-            {
-                try
-                {
-                    File.Delete(uploadPath);
-                }
-                catch
-                {
-                }
-            }
             // Reloading is forced so the freshly uploaded image replaces the cached one.
             LoadAvatar(forceRefresh: true);
             AvatarChanged?.Invoke();
@@ -525,6 +520,18 @@ public partial class CabinetView : UserControl
         finally
         {
             BtnUploadAvatar.IsEnabled = true;
+            // Only the temporary file made by PrepareAvatarUpload is deleted, never the user's
+            // chosen file, and also when the upload failed; a failed delete is ignored.
+            if (!string.Equals(uploadPath, dlg.FileName, StringComparison.OrdinalIgnoreCase) && File.Exists(uploadPath))
+            {
+                try
+                {
+                    File.Delete(uploadPath);
+                }
+                catch
+                {
+                }
+            }
         }
     }
 

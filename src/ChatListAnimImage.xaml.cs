@@ -232,8 +232,21 @@ namespace GarviRia.Operator.UI {
         /// entries.
         /// </summary>
         static void TouchLru(string key) {
-            GifCacheLru.Remove(key);
+            RemoveLru(key);
             GifCacheLru.AddFirst(key);
+        }
+
+        /// <summary>
+        /// Callers must hold CacheLock. Keys match as the cache's own do, ignoring case, so paths
+        /// that differ only in case share one list node as they share one cache entry.
+        /// </summary>
+        static void RemoveLru(string key) {
+            for (LinkedListNode<string> node = GifCacheLru.First; node != null; node = node.Next) {
+                if (GifCache.Comparer.Equals(node.Value, key)) {
+                    GifCacheLru.Remove(node);
+                    return;
+                }
+            }
         }
 
         static void TrimCache_NoLock() {
@@ -262,7 +275,7 @@ namespace GarviRia.Operator.UI {
 
             lock (CacheLock) {
                 GifCache.Remove(key);
-                GifCacheLru.Remove(key);
+                RemoveLru(key);
             }
         }
 

@@ -838,7 +838,7 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
     /// <summary>
     /// Opens a separate Media Foundation reader on the same file just for sound, so a
     /// VolumeSampleProvider can apply gains from 0 to 2. On failure nothing is left open, and the
-    /// caller's MediaElement path decides the sound.
+    /// MediaElement, muted for NAudio when a video starts, gets the sound back.
     /// </summary>
     private bool TryStartGainAudio(string path, float gain, TimeSpan startAt)
     {
@@ -875,6 +875,7 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
         {
             StopAudioEngine();
             _naudioOwnsSound = false;
+            ApplyVolume();
             return false;
         }
     }
@@ -1150,7 +1151,10 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
         }
         finally
         {
-            _prepareRunning = false;
+            // A stop or source change already cleared the flag, and a prepare started since then
+            // owns it.
+            if (gen == _gen)
+                _prepareRunning = false;
         }
     }
 
