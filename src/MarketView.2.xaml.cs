@@ -483,9 +483,13 @@ public partial class MarketView : System.Windows.Controls.UserControl, IDisposab
             return;
 
         // The key is marked handled only when media was taken. Otherwise normal text paste into
-        // the compose box still happens.
-        if (await TryPasteClipboardMediaAsync().ConfigureAwait(true))
+        // the compose box still happens. Handled counts only while the key is still routing, so it
+        // is set before the send is awaited: a paste still running has taken media, since its
+        // only awaits are the sends.
+        var paste = TryPasteClipboardMediaAsync();
+        if (!paste.IsCompleted || paste.Result)
             e.Handled = true;
+        await paste.ConfigureAwait(true);
     }
 
     private async Task<bool> TryPasteClipboardMediaAsync()

@@ -42,13 +42,16 @@ namespace GarviRia.Operator.UI
         private async Task UploadAttachedFileAsync(string path, string? caption = null)
         {
             if (_market == null) return;
+            // The channel is captured before any await, so a switch while the file waits or
+            // uploads still posts it to the chat it was sent from.
+            string channel = _channel;
             // Sends are serialised through the gate so two uploads cannot interleave their list
             // inserts and previews. The gate is released in finally even when the post throws.
             await _outboundSendGate.WaitAsync().ConfigureAwait(true);
             try
             {
                 MarketMessageInfo msg = await _market.PostFileAsync(
-                    _channel, path, caption);
+                    channel, path, caption);
                 // Seeding the local copy under the server path lets later previews and downloads
                 // use the file already on disk instead of fetching it again.
                 if (!string.IsNullOrEmpty(msg.FileRel))
@@ -61,7 +64,7 @@ namespace GarviRia.Operator.UI
                 string preview2 = !string.IsNullOrEmpty(caption)
                     ? caption
                     : (msg.FileName ?? Path.GetFileName(path) ?? "📎");
-                UpdateChatListPreview(_channel, msg.Sender ?? _login, preview2, msg.CreatedAt);
+                UpdateChatListPreview(channel, msg.Sender ?? _login, preview2, msg.CreatedAt);
                 // The message may already be in the list, for example pushed by the server before
                 // this call returned. In that case enrich it rather than insert a duplicate. An id
                 // of zero or less never matches.
@@ -78,6 +81,13 @@ namespace GarviRia.Operator.UI
                 MessageVm vm = MessageVm.From(msg, _login, _settings);
                 vm.LocalMediaPath = path;
                 if (preview != null) vm.MediaPreview = preview;
+                // After a switch the open list is another chat's, so the message goes to the list
+                // of the chat it was sent from.
+                if (!string.Equals(channel, _channel, StringComparison.OrdinalIgnoreCase))
+                {
+                    AppendToChannelCache(channel, vm);
+                    return;
+                }
                 // Insert by order, then regroup, because a new message can change the grouping of
                 // its neighbours.
                 InsertMessageSorted(vm);

@@ -24,6 +24,8 @@ public partial class MarketView
         // the listing fails the placeholder check and does not load twice. If the folder has no
         // subfolders it stays empty and expandable with no arrow content.
         item.Items.Clear();
+        var loaded = new TaskCompletionSource();
+        _scriptFolderLoads[item] = loaded.Task;
         try
         {
             var listing = await _scripts.ListAsync(_token, node.RelPath).ConfigureAwait(true);
@@ -55,6 +57,11 @@ public partial class MarketView
             // placeholder.
             item.Items.Add(new TreeViewItem { Header = ex.Message, Foreground = Brushes.OrangeRed });
         }
+        finally
+        {
+            _scriptFolderLoads.Remove(item);
+            loaded.SetResult();
+        }
     }
 
     private async void ScriptsFoldersTree_SelectedItemChanged(object? sender, RoutedPropertyChangedEventArgs<object?> e)
@@ -78,8 +85,7 @@ public partial class MarketView
             // The folder path is part of the key, so two folders with identical listings do not
             // share a cached signature.
             var key = $"{folderRel}\n{sig}";
-            // The key is stored before the list is rebuilt. If rebuilding throws, the same listing
-            // is skipped on the next call unless force is set or the cache is cleared.
+            // The key is stored before the list is rebuilt; a failure clears it again below.
             if (!force && string.Equals(key, _scriptsContentsSig, StringComparison.Ordinal))
             {
                 return;
@@ -119,8 +125,13 @@ public partial class MarketView
             foreach (var item in newItems)
                 _scriptContents.Add(item);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // The previous folder's scripts must not stand for this one's; the next load
+            // rebuilds the list.
+            _scriptsContentsSig = null;
+            _scriptContents.Clear();
+            ShowChatAlert(ex.Message);
         }
     }
 
@@ -193,8 +204,8 @@ public partial class MarketView
             // normalised RelPath.
             built = i == 0 ? parts[0] : built + "/" + parts[i];
             // Setting IsExpanded may raise ScriptFolder_Expanded, which can remove the placeholder
-            // first. In that case the check below fails, and the children that loop has added so
-            // far are searched instead.
+            // first (so may RestoreExpandedFolderPaths before this walk). In that case the check
+            // below fails, and the children are searched once that listing is in.
             parent.IsExpanded = true;
 
             if (parent.Items.Count == 1 && parent.Items[0] is TreeViewItem { Tag: null }
@@ -230,6 +241,8 @@ public partial class MarketView
                     return false;
                 }
             }
+            else if (_scriptFolderLoads.TryGetValue(parent, out var expanding))
+                await expanding.ConfigureAwait(true);
 
             TreeViewItem? next = null;
             foreach (var obj in parent.Items)

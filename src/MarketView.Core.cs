@@ -671,8 +671,8 @@ public partial class MarketView : UserControl, IDisposable
             _groupMembersCache[groupId] = merged;
         }
 
-        // If no scope was set, a join creates one.
-        _presenceScopeLogins ??= new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // With no scope, all users are already shown, so a join changes nothing.
+        if (_presenceScopeLogins == null) return;
         if (_presenceScopeLogins.Add(login))
             RefreshPresenceFilter();
     }

@@ -104,6 +104,8 @@ public partial class MarketView : UserControl, IDisposable
     private readonly ObservableCollection<ScriptBrowserItem> _scriptContents = new();
     private bool _suppressScriptContentSelect;
     private bool _suppressScriptFolderSelect;
+    // Folders whose expand is listing their subfolders; EnsureFolderPathVisibleAsync waits on them.
+    private readonly Dictionary<TreeViewItem, Task> _scriptFolderLoads = new();
 
     // Перетаскивание скрипта из списка.
     private Point _scriptDragStart;
