@@ -40,6 +40,10 @@ namespace GarviRia.Operator.UI
             public ImageSource Still;
         }
 
+        // The background writes of the local JSON files run one after another, in the order they
+        // were asked for, so an older snapshot never lands after a newer one.
+        private Task _localFileWrites = Task.CompletedTask;
+
         private void SaveReadPositions()
         {
             Dictionary<string, long> snapshot;
@@ -51,10 +55,10 @@ namespace GarviRia.Operator.UI
             // live dictionary. Write failures are ignored.
             var json = JsonSerializer.Serialize(snapshot);
             var path = ReadPositionsPath();
-            _ = Task.Run(() =>
+            _localFileWrites = _localFileWrites.ContinueWith(_ =>
             {
                 try { File.WriteAllText(path, json); } catch { }
-            });
+            }, TaskScheduler.Default);
         }
 
         private string ClosedDmPath()
@@ -93,10 +97,10 @@ namespace GarviRia.Operator.UI
             // Sorting keeps the file contents stable no matter what order the set yields.
             var json = JsonSerializer.Serialize(_closedDmPeers.OrderBy(x => x).ToList());
             var path = ClosedDmPath();
-            _ = Task.Run(() =>
+            _localFileWrites = _localFileWrites.ContinueWith(_ =>
             {
                 try { File.WriteAllText(path, json); } catch { }
-            });
+            }, TaskScheduler.Default);
         }
 
         /// <summary>

@@ -543,10 +543,10 @@ namespace GarviRia.Operator.UI
                     }
                 };
                 proc.Start();
-                // Both redirected pipes are read to the end so ffmpeg never blocks writing to
-                // them.
-                proc.StandardError.ReadToEnd();
-                proc.StandardOutput.ReadToEnd();
+                // Both redirected pipes are drained in the background so ffmpeg never blocks
+                // writing to them, while the wait below still times out.
+                _ = proc.StandardError.ReadToEndAsync();
+                _ = proc.StandardOutput.ReadToEndAsync();
                 // The limit is three minutes. On timeout the whole process tree is killed and the
                 // export counts as failed.
                 if (!proc.WaitForExit(180000))

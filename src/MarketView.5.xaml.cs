@@ -722,6 +722,9 @@ namespace GarviRia.Operator.UI
                 try
                 {
                     sv.ScrollToVerticalOffset(target);
+                    // The offset is applied, and ScrollChanged raised, in a later layout pass;
+                    // running layout now keeps that inside the suppressed window.
+                    sv.UpdateLayout();
                 }
                 finally
                 {

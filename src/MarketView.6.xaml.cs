@@ -646,7 +646,7 @@ namespace GarviRia.Operator.UI
             // only a fallback.
             if (DateTime.TryParse(iso, CultureInfo.InvariantCulture,
                     DateTimeStyles.RoundtripKind, out var dt))
-                return dt.ToLocalTime();
+                return dt.Kind == DateTimeKind.Utc ? dt.ToLocalTime() : dt;
             if (DateTime.TryParse(iso, out dt))
                 return dt.Kind == DateTimeKind.Utc ? dt.ToLocalTime() : dt;
             return null;

@@ -597,6 +597,9 @@ public partial class MarketView
         }
         catch (Exception)
         {
+            // The previous query's hits must not stand for this one's.
+            _groupSearchHits.Clear();
+            GroupSearchList.Visibility = Visibility.Collapsed;
         }
     }
 

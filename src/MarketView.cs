@@ -473,9 +473,13 @@ public partial class MarketView
                     var localTask = LinkMetaClient.TryFetchAsync(url);
                     var serverTask = _market.GetLinkPreviewAsync(url);
                     // Whichever source finishes first wins, even with null or no title; the slower
-                    // one is left running and its outcome is ignored here.
+                    // one is left running and its outcome is ignored here. A source that failed
+                    // gives way to the other, and with both failed there is no metadata.
                     var first = await Task.WhenAny(localTask, serverTask).ConfigureAwait(false);
-                    return await first.ConfigureAwait(false);
+                    if (!first.IsCompletedSuccessfully)
+                        first = first == localTask ? serverTask : localTask;
+                    try { return await first.ConfigureAwait(false); }
+                    catch { return null; }
                 });
                 if (gen != _linkSendPreviewGen) return;
                 if (meta != null) ApplyLinkSendMeta(url, meta);
@@ -520,7 +524,9 @@ public partial class MarketView
             {
                 var local = LinkMetaClient.TryFetchAsync(url);
                 var server = _market.GetLinkPreviewAsync(url);
-                await Task.WhenAll(local, server).ConfigureAwait(false);
+                // WhenAll rethrows a failure; the checks below read each source on its own.
+                try { await Task.WhenAll(local, server).ConfigureAwait(false); }
+                catch { }
                 var localMeta = local.IsCompletedSuccessfully ? local.Result : null;
                 var serverMeta = server.IsCompletedSuccessfully ? server.Result : null;
                 // Order of preference: local with a title, then server with a title, then

@@ -1093,6 +1093,8 @@ internal sealed class MessageVm : INotifyPropertyChanged
         OnPropertyChanged(nameof(LinkEmbedVisibility));
         OnPropertyChanged(nameof(LinkPosterVisibility));
         OnPropertyChanged(nameof(LinkPlayVisibility));
+        OnPropertyChanged(nameof(LinkResolvedFileRel));
+        OnPropertyChanged(nameof(LinkVideoPlayerVisibility));
         OnPropertyChanged(nameof(ImagePreviewVisibility));
         OnPropertyChanged(nameof(VideoPlayerVisibility));
         OnPropertyChanged(nameof(AudioPlayerVisibility));
