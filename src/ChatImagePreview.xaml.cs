@@ -344,10 +344,9 @@ namespace GarviRia.Operator.UI
             StopAnimation();
             _isGif = IsGifName(FileName) || IsGifName(FileRel) || IsGifName(LocalPath);
 
-            if (StaticSource != null)
-            {
-                Img.Source = StaticSource;
-            }
+            // A recycled control must not keep the previous item's picture: without a static
+            // source the image is cleared until this item's file is shown.
+            Img.Source = StaticSource;
 
             // A superseded load may have left the busy overlay up; this load shows it again only
             // while it resolves the file.
@@ -396,13 +395,6 @@ namespace GarviRia.Operator.UI
 
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
             {
-                // Nothing to show for this item: a recycled control must not keep the previous
-                // item's picture.
-                if (StaticSource == null)
-                {
-                    Img.Source = null;
-                }
-
                 return;
             }
 

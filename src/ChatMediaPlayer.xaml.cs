@@ -634,7 +634,9 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
             ApplyVideoBoxSize(_naturalW, _naturalH);
         }
 
-        if (IsVideo)
+        // A video paused or stopped before it opened gets its sound when playback resumes
+        // (StartPlaybackAsync), not here.
+        if (IsVideo && _playing)
         {
             var mixPath = !string.IsNullOrEmpty(_audioSourcePath) ? _audioSourcePath : _localPath;
             // The NAudio stream already exists, as after a resume, so it is only realigned to the
@@ -765,6 +767,8 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
 
     private bool TryStartFfmpegPlayback(string path)
     {
+        // A player paused before the fallback stays paused; StartPlaybackAsync resumes it.
+        var resume = _playing;
         try
         {
             StopAudioEngine();
@@ -811,8 +815,11 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
             if (session.Duration > TimeSpan.Zero)
                 SeekBar.Maximum = Math.Max(0.001, session.Duration.TotalSeconds);
 
-            session.Play((float)VolumeGain);
-            SetPlayingUi(true);
+            if (resume)
+            {
+                session.Play((float)VolumeGain);
+                SetPlayingUi(true);
+            }
             SetLoadUi(LoadUiState.Ready);
             SyncVideoChrome();
             UpdateProgress();
@@ -1144,10 +1151,13 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
         }
         catch (Exception ex)
         {
-            _playWhenReady = false;
-            _prefetchStarted = false;
+            // A superseded run leaves the flags and the state of the prepare that replaced it.
             if (gen == _gen)
+            {
+                _playWhenReady = false;
+                _prefetchStarted = false;
                 SetLoadUi(LoadUiState.Error, ex.Message, MediaLoadErrorCodes.FromException(ex));
+            }
         }
         finally
         {
@@ -1434,7 +1444,8 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
             }
             catch (Exception ex)
             {
-                SetLoadUi(LoadUiState.Error, ex.Message, MediaLoadErrorCodes.FromException(ex));
+                if (gen == _gen)
+                    SetLoadUi(LoadUiState.Error, ex.Message, MediaLoadErrorCodes.FromException(ex));
                 return;
             }
             finally
@@ -1446,6 +1457,8 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
                         string.IsNullOrEmpty(path) ? "missing local file" : null,
                         string.IsNullOrEmpty(path) ? 1 : 0);
             }
+            // The control was handed another item, or stopped, while the file was fetched.
+            if (gen != _gen) return;
         }
 
         if (string.IsNullOrEmpty(path) || !File.Exists(path))
