@@ -41,7 +41,15 @@ namespace GarviRia.Operator.UI
             {
                 try
                 {
-                    var msg = await _market.CreateLotAsync(_channel, title, desc, price, scriptRel);
+                    string channel = _channel;
+                    var msg = await _market.CreateLotAsync(channel, title, desc, price, scriptRel);
+                    // After a switch the open list is another chat's, so the lot goes to the list
+                    // of the chat it was created in.
+                    if (!string.Equals(channel, _channel, StringComparison.OrdinalIgnoreCase))
+                    {
+                        AppendToChannelCache(channel, MessageVm.From(msg, _login, _settings));
+                        return;
+                    }
                     // The server's message is skipped if it already came in through another path,
                     // so the lot never shows twice in the channel.
                     if (!_messages.Any(m => m.Id == msg.Id))

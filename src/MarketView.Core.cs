@@ -91,6 +91,8 @@ public partial class MarketView : UserControl, IDisposable
         // The channel, text and reply id are captured before any await so a channel switch during
         // the send still posts to the channel the user typed in.
         string channelAtSend = _channel;
+        // So is its list: after a switch, _messages is another chat's.
+        var sendList = _messages;
         string sendText = bodyOut;
         long? replyToId = _replyTarget?.Id > 0 ? _replyTarget.Id : null;
         var replyVm = _replyTarget;
@@ -102,9 +104,11 @@ public partial class MarketView : UserControl, IDisposable
         var pending = MessageVm.CreatePendingOutgoing(sendText, _login, NextTempId(), replyVm);
         if (overlay != null && pending.IsLinkPreview)
         {
+            // The caption typed in the overlay is the bubble's title; the page's title only
+            // stands in when there is none.
             pending.ApplyLinkMeta(
                 overlay.Provider,
-                overlay.Title,
+                string.IsNullOrEmpty(pending.LinkTitle) ? overlay.Title : null,
                 overlay.Author,
                 overlay.DurationSec,
                 overlay.CanPlay,
@@ -140,11 +144,17 @@ public partial class MarketView : UserControl, IDisposable
                 // A copy of the same message may already have arrived through another path with
                 // the real id; after MarkSent it is removed so only the pending item remains. The
                 // loop runs backward so RemoveAt doesn't skip entries.
-                for (int i = _messages.Count - 1; i >= 0; i--)
+                for (int i = sendList.Count - 1; i >= 0; i--)
                 {
-                    if (!ReferenceEquals(_messages[i], pending) &&
-                        _messages[i].Id == msg.Id)
-                        _messages.RemoveAt(i);
+                    if (!ReferenceEquals(sendList[i], pending) &&
+                        sendList[i].Id == msg.Id)
+                        sendList.RemoveAt(i);
+                }
+                // After a switch the open list, its read mark and its scroll are another chat's.
+                if (!ReferenceEquals(sendList, _messages))
+                {
+                    ApplyTelegramGrouping(sendList);
+                    return;
                 }
                 ReorderMessagesInPlace();
                 ApplyTelegramGrouping(_messages);

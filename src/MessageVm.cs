@@ -862,10 +862,14 @@ internal sealed class MessageVm : INotifyPropertyChanged
         return vm;
     }
 
-    /// <summary>Редактирование своего сообщения возможно в течение 10 мин.</summary>
+    /// <summary>
+    /// Редактирование своего сообщения возможно в течение 10 мин. A message still sending has only
+    /// a temporary id that names nothing on the server, so its window opens once it is sent.
+    /// </summary>
     public bool IsWithinEditWindow()
     {
-        if (IsDeleted || !CreatedAt.HasValue || IsSystem || IsLot || !IsMine)
+        if (IsDeleted || !CreatedAt.HasValue || IsSystem || IsLot || !IsMine
+            || DeliveryStatus == MsgDelivery.Sending)
             return false;
         return DateTime.Now - CreatedAt.Value <= TimeSpan.FromMinutes(10);
     }
