@@ -322,13 +322,13 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
 
         if (_rootClip == null)
         {
-            _rootClip = new System.Windows.Media.RectangleGeometry { RadiusX = 8, RadiusY = 8 };
+            _rootClip = new System.Windows.Media.RectangleGeometry { RadiusX = CornerR, RadiusY = CornerR };
             RootBorder.Clip = _rootClip;
         }
         else
         {
-            _rootClip.RadiusX = 8;
-            _rootClip.RadiusY = 8;
+            _rootClip.RadiusX = CornerR;
+            _rootClip.RadiusY = CornerR;
         }
         _rootClip.Rect = new Rect(0, 0, w, h);
     }
@@ -384,8 +384,8 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
         int h;
         if (PreferPortrait)
         {
-            w = 1080;
-            h = 1920;
+            w = VideoPosterHelper.PortraitRefW;
+            h = VideoPosterHelper.PortraitRefH;
             // A landscape natural size is ignored in portrait mode; UniformToFill then crops it to
             // fill the portrait box.
             if (nw > 0 && nh > nw)
@@ -401,8 +401,8 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
         }
         else
         {
-            w = 1920;
-            h = 1080;
+            w = VideoPosterHelper.LandscapeRefW;
+            h = VideoPosterHelper.LandscapeRefH;
         }
 
         var box = VideoPosterHelper.FitBox(w, h, MaxVideoW, MaxVideoH);
@@ -1110,7 +1110,7 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
                     ApplyVideoBoxSize(vw, vh);
                 }
                 else if (PreferPortrait)
-                    ApplyVideoBoxSize(1080, 1920);
+                    ApplyVideoBoxSize(VideoPosterHelper.PortraitRefW, VideoPosterHelper.PortraitRefH);
 
                 if (cap != null)
                 {

@@ -746,8 +746,8 @@ public partial class MarketView
     {
         // A 48-pixel margin on each side is kept; scale is capped at 1 so small images are never
         // enlarged. Example: 2000 by 1000 in a 1096 by 796 overlay gives scale 0.5.
-        var vw = Math.Max(1, ImageViewerOverlay.ActualWidth - 96);
-        var vh = Math.Max(1, ImageViewerOverlay.ActualHeight - 96);
+        var vw = Math.Max(1, ImageViewerOverlay.ActualWidth - 2 * ImageViewerMargin);
+        var vh = Math.Max(1, ImageViewerOverlay.ActualHeight - 2 * ImageViewerMargin);
         var natW = Math.Max(1, ImageViewerStage.Width);
         var natH = Math.Max(1, ImageViewerStage.Height);
         _imageViewerFitScale = Math.Min(1.0, Math.Min(vw / natW, vh / natH));

@@ -96,7 +96,7 @@ namespace GarviRia.Operator.UI
             var pos = e.GetPosition(ImageViewerOverlay);
             var step = e.Delta > 0 ? 1.15 : 1 / 1.15;
             var prevZoom = _imageViewerZoom;
-            var next = Math.Clamp(prevZoom * step, ImageViewerMinZoom, 8.0);
+            var next = Math.Clamp(prevZoom * step, ImageViewerMinZoom, ImageViewerMaxZoom);
             if (Math.Abs(next - prevZoom) < 1e-9)
             {
                 e.Handled = true;
@@ -539,7 +539,7 @@ namespace GarviRia.Operator.UI
         {
             var sv = EnsureMessageScroll();
             var hostH = ChatMessagesHost?.ActualHeight ?? 0;
-            var needH = vm.LinkPosterHeight + 40 + 8;
+            var needH = vm.LinkPosterHeight + MessageVm.LinkEmbedChromeHeight + 8;
             if (hostH > 40 && needH > hostH)
             {
                 ShowLinkEmbedPopout(vm, fullscreen: false);
@@ -673,12 +673,12 @@ namespace GarviRia.Operator.UI
                     var mediaBottom = mediaBounds.Bottom;
                     if (!vm.LinkEmbedActive && mediaRoot != null)
                     {
-                        mediaBottom += 40;
+                        mediaBottom += MessageVm.LinkEmbedChromeHeight;
                     }
 
                     var totalH = Math.Max(
-                        mediaForHeight.ActualHeight + (!vm.LinkEmbedActive && mediaRoot != null ? 40 : 0),
-                        vm.LinkPosterHeight + 40);
+                        mediaForHeight.ActualHeight + (!vm.LinkEmbedActive && mediaRoot != null ? MessageVm.LinkEmbedChromeHeight : 0),
+                        vm.LinkPosterHeight + MessageVm.LinkEmbedChromeHeight);
                     var viewportH = sv.ViewportHeight;
                     const double pad = 6;
 

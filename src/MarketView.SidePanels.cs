@@ -195,8 +195,8 @@ namespace GarviRia.Operator.UI
             // widths once a real width exists.
             if (total <= 0) return;
             bool leftVisible = _leftPanelKind == 1 || _leftPanelKind == 2;
-            ColScriptsRail.Width = new GridLength(48);
-            ColPresenceRail.Width = new GridLength(48);
+            ColScriptsRail.Width = new GridLength(RailColumnWidth);
+            ColPresenceRail.Width = new GridLength(RailColumnWidth);
             ColScripts.MinWidth = 0;
             ColPresence.MinWidth = 0;
             ColScripts.Width = leftVisible
@@ -383,7 +383,7 @@ namespace GarviRia.Operator.UI
             if (ToastHost == null) return;
 
             // Не больше четырёх карточек — самое раннее уходит первым.
-            while (ToastHost.Children.Count >= 4)
+            while (ToastHost.Children.Count >= ToastMaxVisible)
                 ToastHost.Children.RemoveAt(ToastHost.Children.Count - 1);
 
             // Any kind not listed in the switch gets the blue accent.

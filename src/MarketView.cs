@@ -589,8 +589,8 @@ public partial class MarketView
             var box = VideoPosterHelper.FitLinkPreviewBox(url);
             MediaSendVideoBox.Width = box.Width;
             MediaSendVideoBox.Height = box.Height;
-            _linkSendNaturalW = 1080;
-            _linkSendNaturalH = 1920;
+            _linkSendNaturalW = VideoPosterHelper.PortraitRefW;
+            _linkSendNaturalH = VideoPosterHelper.PortraitRefH;
         }
         else
         {

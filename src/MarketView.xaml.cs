@@ -293,7 +293,7 @@ public partial class MarketView : UserControl, IDisposable
     /// Width-to-height ratio of a chat list row background, 3.5555… = 16 / 4.5, i.e. 256 / 72 to
     /// match the row content width and height.
     /// </summary>
-    internal const double ChatListBgAspect = 3.5555555555555554;
+    internal const double ChatListBgAspect = ChatListRowContentWidth / ChatListRowHeight;
     internal const double ChatListRowContentWidth = 256.0;
     private const int ToastMaxVisible = 4;
     private const double ToastHoldSeconds = 2.6;
