@@ -1184,8 +1184,8 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
             string? r = null;
             try
             {
-                if (_resolveTask!.Status == TaskStatus.RanToCompletion)
-                    r = _resolveTask.Result;
+                if (task.Status == TaskStatus.RanToCompletion)
+                    r = task.Result;
             }
             catch { }
 

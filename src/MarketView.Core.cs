@@ -43,13 +43,12 @@ public partial class MarketView : UserControl, IDisposable
             ClearEditTarget();
             try
             {
-                var letUpdated = await _market.EditMessageAsync(target.Id, bodyOut);
+                var updated = await _market.EditMessageAsync(target.Id, bodyOut);
                 await Dispatcher.InvokeAsync(delegate
                 {
-                    string fallbackEdit = bodyOut;
                     // If the server returns no body, the text sent is kept; if EditedAt doesn't
                     // parse, local time is used as the edit timestamp.
-                    target.ApplyBodyEdit(letUpdated.Body ?? fallbackEdit, MessageVm.ParseTimestamp(letUpdated.EditedAt) ?? DateTime.Now);
+                    target.ApplyBodyEdit(updated.Body ?? bodyOut, MessageVm.ParseTimestamp(updated.EditedAt) ?? DateTime.Now);
                     SnapshotChannelCache(_channel);
                 });
             }

@@ -86,10 +86,9 @@ namespace GarviRia.Operator.UI
                               || Path.GetExtension(source).Equals(".webp", StringComparison.OrdinalIgnoreCase);
 
                 // 后台线程导出，避免点 OK 后界面卡死
-                var result = await Task.Run(() =>
+                var outPath = await Task.Run(() =>
                     ExportCroppedMedia(source, rect, outW, outH, false, _groupCropIsVideo || sourceGif));
 
-                var outPath = result;
                 if (!string.IsNullOrEmpty(outPath) && IsVideoMediaPath(outPath))
                     outPath = await Task.Run(() => ConvertVideoToListGif(outPath!, outW, outH));
                 else if (string.IsNullOrEmpty(outPath) && _groupCropIsVideo)
@@ -585,7 +584,7 @@ namespace GarviRia.Operator.UI
                 {
                     // With awaitMedia set, the caller waits for all media. Otherwise each load
                     // runs without being awaited.
-                    await Task.WhenAll(mediaTargets.Select<ChatListItemVm, Task>(LoadGroupMediaAsync)).ConfigureAwait(true);
+                    await Task.WhenAll(mediaTargets.Select(LoadGroupMediaAsync)).ConfigureAwait(true);
                     return;
                 }
 

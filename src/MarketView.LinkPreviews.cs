@@ -566,7 +566,7 @@ namespace GarviRia.Operator.UI
                     break;
                 }
 
-                var mediaLoop = FindVisualChild<GarviRia.Operator.UI.Browser.LinkEmbedView>(frLoop) ?? (FrameworkElement)frLoop;
+                var mediaLoop = FindVisualChild<GarviRia.Operator.UI.Browser.LinkEmbedView>(frLoop) ?? frLoop;
                 if (mediaLoop.ActualHeight < 16
                     || (ChatMessagesHost != null && IsFullyInsideHost(mediaLoop, ChatMessagesHost)
                         && (sv == null || IsFullyInScrollViewport(mediaLoop, sv, 4))))
@@ -581,7 +581,7 @@ namespace GarviRia.Operator.UI
 
             if (MessageList.ItemContainerGenerator.ContainerFromItem(vm) is FrameworkElement fr2)
             {
-                var media = FindVisualChild<GarviRia.Operator.UI.Browser.LinkEmbedView>(fr2) ?? (FrameworkElement)fr2;
+                var media = FindVisualChild<GarviRia.Operator.UI.Browser.LinkEmbedView>(fr2) ?? fr2;
                 if (media.ActualHeight >= 16 && ChatMessagesHost != null
                     && (!IsFullyInsideHost(media, ChatMessagesHost) || (sv != null && !IsFullyInScrollViewport(media, sv, 4))))
                 {

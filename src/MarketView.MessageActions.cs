@@ -355,12 +355,8 @@ namespace GarviRia.Operator.UI
                     emoji = t;
                 else
                 {
-                    FrameworkElement fe = sender as FrameworkElement;
-                    if (fe != null)
-                    {
-                        string dc = fe.DataContext as string;
-                        if (dc != null) emoji = dc;
-                    }
+                    string dc = btn.DataContext as string;
+                    if (dc != null) emoji = dc;
                 }
             }
             if (string.IsNullOrEmpty(emoji) || _contextMessage == null) return;

@@ -524,7 +524,7 @@ public partial class MarketView
         var converter = new System.Windows.Media.BrushConverter();
         // With no colour given, a default light grey-blue is used.
         var brush = (System.Windows.Media.Brush?)converter.ConvertFromString(brushHex ?? "#C8D2E0");
-        var tb = new TextBlock
+        return new TextBlock
         {
             Text        = glyph,
             FontSize    = 14,
@@ -535,7 +535,6 @@ public partial class MarketView
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        return tb;
     }
 
     private static FrameworkElement TgMenuGlyph(string mdl2Glyph)

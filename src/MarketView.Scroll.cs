@@ -146,7 +146,7 @@ public partial class MarketView : UserControl, IDisposable
                 vm.SetLinkEmbedActive(false);
                 continue;
             }
-            var media = FindVisualChild<LinkEmbedView>(container) ?? (FrameworkElement)container;
+            var media = FindVisualChild<LinkEmbedView>(container) ?? container;
             try
             {
                 var b = media.TransformToAncestor(ChatMessagesHost)

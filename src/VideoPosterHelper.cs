@@ -331,13 +331,12 @@ internal static class VideoPosterHelper
     public static bool IsVerticalPlatformUrl(string? url)
     {
         if (string.IsNullOrWhiteSpace(url)) return false;
-        var u = url;
-        return u.Contains("/shorts/", StringComparison.OrdinalIgnoreCase)
-               || u.Contains("youtube.com/short", StringComparison.OrdinalIgnoreCase)
-               || u.Contains("tiktok.com", StringComparison.OrdinalIgnoreCase)
-               || u.Contains("vm.tiktok.com", StringComparison.OrdinalIgnoreCase)
-               || u.Contains("/reel/", StringComparison.OrdinalIgnoreCase)
-               || u.Contains("/reels/", StringComparison.OrdinalIgnoreCase);
+        return url.Contains("/shorts/", StringComparison.OrdinalIgnoreCase)
+               || url.Contains("youtube.com/short", StringComparison.OrdinalIgnoreCase)
+               || url.Contains("tiktok.com", StringComparison.OrdinalIgnoreCase)
+               || url.Contains("vm.tiktok.com", StringComparison.OrdinalIgnoreCase)
+               || url.Contains("/reel/", StringComparison.OrdinalIgnoreCase)
+               || url.Contains("/reels/", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Размер превью ссылки: вертикальные платформы — 9:16, иначе по миниатюре, без неё — 16:9.</summary>

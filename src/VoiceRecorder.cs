@@ -184,9 +184,8 @@ internal sealed class VoiceRecorder : IDisposable
     private void WriteFloatAsPcm16(byte[] buffer, int bytesRecorded, int channels)
     {
         var sampleCount = bytesRecorded / 4;
-        // The result is unused, because the write format always keeps the capture channel count,
-        // so samples are converted one to one.
-        var convert = channels > 1 && _writeFormat?.Channels == 1;
+        // The write format always keeps the capture channel count, so samples are converted one
+        // to one.
 
         var outBytes = new byte[sampleCount * 2];
         for (var i = 0; i < sampleCount; i++)
