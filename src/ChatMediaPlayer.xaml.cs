@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using LegacyMediaElement = System.Windows.Controls.MediaElement;
 using GarviRia.Operator.Video;
 using NAudio.Wave;
 
@@ -89,7 +88,7 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
     private LoadUiState _loadUi = LoadUiState.Idle;
     private int _lastErrorCode;
 
-    /// <summary>Routs audio through mixer gain (MediaElement.Volume can be ignored while <see cref="LegacyMediaElement.IsMuted"/>).</summary>
+    /// <summary>Routs audio through mixer gain (MediaElement.Volume can be ignored while <see cref="MediaElement.IsMuted"/>).</summary>
     private NAudio.Wave.WaveOutEvent? _waveOut;
     private NAudio.Wave.WaveStream? _audioStream;
     private NAudio.Wave.SampleProviders.VolumeSampleProvider? _volumeProvider;
