@@ -92,15 +92,15 @@ public static class AvatarHelper
     {
         if (string.IsNullOrWhiteSpace(login))
             return "?";
-        var part = login.Trim();
+        var trimmed = login.Trim();
         // Two or more parts give their first letters, e.g. "anna_berg" gives "AB"; a single part
         // gives its first two characters.
-        var bits = part.Split(new[] { ' ', '_', '-', '.' }, StringSplitOptions.RemoveEmptyEntries);
-        if (bits.Length >= 2)
-            return $"{char.ToUpperInvariant(bits[0][0])}{char.ToUpperInvariant(bits[1][0])}";
-        if (part.Length >= 2)
-            return $"{char.ToUpperInvariant(part[0])}{char.ToUpperInvariant(part[1])}";
-        return $"{char.ToUpperInvariant(part[0])}";
+        var parts = trimmed.Split(new[] { ' ', '_', '-', '.' }, StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length >= 2)
+            return $"{char.ToUpperInvariant(parts[0][0])}{char.ToUpperInvariant(parts[1][0])}";
+        if (trimmed.Length >= 2)
+            return $"{char.ToUpperInvariant(trimmed[0])}{char.ToUpperInvariant(trimmed[1])}";
+        return $"{char.ToUpperInvariant(trimmed[0])}";
     }
 
     public static System.Windows.Media.Color ColorFor(string? login)

@@ -407,9 +407,9 @@ public partial class CabinetView : UserControl
 
         // The order is materialized before clearing, because the query reads from the same
         // collection it is about to empty.
-        var ordered2 = ordered.ToList();
+        var orderedList = ordered.ToList();
         _pcs.Clear();
-        foreach (CabinetPcItem p in ordered2) _pcs.Add(p);
+        foreach (CabinetPcItem p in orderedList) _pcs.Add(p);
 
         if (!preserveIndicators) UpdatePcSortIndicators();
     }

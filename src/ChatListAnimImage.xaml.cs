@@ -435,8 +435,8 @@ namespace GarviRia.Operator.UI {
             int w = src.PixelWidth;
             int h = src.PixelHeight;
             int stride = w * 4;
-            byte[] temp = new byte[stride * h];
-            src.CopyPixels(temp, stride, 0);
+            byte[] srcPixels = new byte[stride * h];
+            src.CopyPixels(srcPixels, stride, 0);
 
             canvas.Lock();
             try {
@@ -455,7 +455,7 @@ namespace GarviRia.Operator.UI {
                         // The source stride is exactly width × 4, because CopyPixels above was
                         // called with that stride.
                         int si = y * stride + x * 4;
-                        byte a = temp[si + 3];
+                        byte a = srcPixels[si + 3];
                         if (a == 0)
                             continue;
                         byte* d = dst + dy * dstStride + dx * 4;
@@ -463,15 +463,15 @@ namespace GarviRia.Operator.UI {
                         // the canvas, and alpha 0 (GIF transparency) leaves the canvas pixel
                         // unchanged.
                         if (a == 255) {
-                            d[0] = temp[si];
-                            d[1] = temp[si + 1];
-                            d[2] = temp[si + 2];
+                            d[0] = srcPixels[si];
+                            d[1] = srcPixels[si + 1];
+                            d[2] = srcPixels[si + 2];
                             d[3] = 255;
                         } else {
                             int inv = 255 - a;
-                            d[0] = (byte)((temp[si] * a + d[0] * inv) / 255);
-                            d[1] = (byte)((temp[si + 1] * a + d[1] * inv) / 255);
-                            d[2] = (byte)((temp[si + 2] * a + d[2] * inv) / 255);
+                            d[0] = (byte)((srcPixels[si] * a + d[0] * inv) / 255);
+                            d[1] = (byte)((srcPixels[si + 1] * a + d[1] * inv) / 255);
+                            d[2] = (byte)((srcPixels[si + 2] * a + d[2] * inv) / 255);
                             d[3] = (byte)Math.Min(255, d[3] + a);
                         }
                     }

@@ -761,7 +761,7 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
         Player.Play();
         SetPlayingUi(true);
         SyncVideoChrome();
-        _ = ClearBusyWhenOpenedAsync(gen);
+        _ = WatchOpenTimeoutAsync(gen);
     }
 
     private bool TryStartFfmpegPlayback(string path)
@@ -912,7 +912,7 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
         _mediaReady = true;
         Player.Play();
         SetPlayingUi(true);
-        _ = ClearBusyWhenOpenedAsync(_gen);
+        _ = WatchOpenTimeoutAsync(_gen);
     }
 
     /// <summary>
@@ -956,7 +956,7 @@ public partial class ChatMediaPlayer : System.Windows.Controls.UserControl
     /// Watchdog. If MediaOpened has not fired 8 s after Play, for the same generation, video falls
     /// back to FFmpeg; otherwise an error with code 6 is shown.
     /// </summary>
-    private async Task ClearBusyWhenOpenedAsync(int gen)
+    private async Task WatchOpenTimeoutAsync(int gen)
     {
         await Task.Delay(8000).ConfigureAwait(true);
         if (gen != _gen || !_awaitingOpen) return;

@@ -80,13 +80,13 @@ internal static class DarkMessageBox
 
         // The preview is trimmed before measuring, so surrounding whitespace neither counts toward
         // the limit nor shows a box by itself.
-        var preview_ = (preview ?? "").Trim();
+        var previewText = (preview ?? "").Trim();
         // Longer text keeps 117 characters plus one ellipsis character, so at most 118 are shown;
         // a 200-character preview shows as 117 + "…".
-        if (preview_.Length > 120)
-            preview_ = preview_[..117] + "…";
+        if (previewText.Length > 120)
+            previewText = previewText[..117] + "…";
         // A null, empty or whitespace-only preview produces no preview box at all.
-        if (!string.IsNullOrEmpty(preview_))
+        if (!string.IsNullOrEmpty(previewText))
         {
             stack.Children.Add(new Border
             {
@@ -98,7 +98,7 @@ internal static class DarkMessageBox
                 Margin = new Thickness(0, 0, 0, 14),
                 Child = new TextBlock
                 {
-                    Text = preview_,
+                    Text = previewText,
                     TextWrapping = TextWrapping.Wrap,
                     FontSize = 13,
                     Foreground = DarkWindowChrome.SecondaryTextBrush,

@@ -160,19 +160,19 @@ public partial class MarketView : System.Windows.Controls.UserControl, IDisposab
         _chatList.Insert(0, g);
     }
 
-    private ChatListItemVm? FindChatItem(string peerOrGlobal)
+    private ChatListItemVm? FindChatItem(string peerOrChannel)
     {
         // An empty key and "global" both mean the global chat.
-        if (string.IsNullOrEmpty(peerOrGlobal)
-            || string.Equals(peerOrGlobal, "global", StringComparison.OrdinalIgnoreCase))
+        if (string.IsNullOrEmpty(peerOrChannel)
+            || string.Equals(peerOrChannel, "global", StringComparison.OrdinalIgnoreCase))
             return _chatList.FirstOrDefault(c => c.IsGlobal);
         // The "group:" prefix is 6 characters long, so the rest is parsed as the group id. If
         // parsing fails, the key falls through to the direct-message lookup.
-        if (peerOrGlobal.StartsWith("group:", StringComparison.OrdinalIgnoreCase)
-            && long.TryParse(peerOrGlobal.AsSpan(6), out var gid))
+        if (peerOrChannel.StartsWith("group:", StringComparison.OrdinalIgnoreCase)
+            && long.TryParse(peerOrChannel.AsSpan(6), out var gid))
             return FindGroupItem(gid);
         return _chatList.FirstOrDefault(c => !c.IsGlobal && !c.IsGroup
-                                           && string.Equals(c.Peer, peerOrGlobal, StringComparison.OrdinalIgnoreCase));
+                                           && string.Equals(c.Peer, peerOrChannel, StringComparison.OrdinalIgnoreCase));
     }
 
     private void UpdateChatTitle()

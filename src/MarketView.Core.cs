@@ -72,14 +72,10 @@ public partial class MarketView : UserControl, IDisposable
 
             string urlFinal = overlay.Url;
             string cap = (overlay.Caption ?? "").Trim();
-            string ethTitle = (overlay.Title ?? "").Trim();
+            string pageTitle = (overlay.Title ?? "").Trim();
             if (string.IsNullOrEmpty(cap) || string.Equals(cap, urlFinal, StringComparison.OrdinalIgnoreCase))
             {
-                bodyOut = string.IsNullOrEmpty(ethTitle) ? urlFinal : urlFinal + "\n" + ethTitle;
-            }
-            else if (string.Equals(cap, ethTitle, StringComparison.Ordinal))
-            {
-                bodyOut = urlFinal + "\n" + cap;
+                bodyOut = string.IsNullOrEmpty(pageTitle) ? urlFinal : urlFinal + "\n" + pageTitle;
             }
             else
             {

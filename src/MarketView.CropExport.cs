@@ -37,10 +37,10 @@ namespace GarviRia.Operator.UI
             // bitmap, the crop cannot be mapped.
             if (imgW <= 0 || imgH <= 0)
             {
-                if (ImgMediaCrop.Source is BitmapSource bs0)
+                if (ImgMediaCrop.Source is BitmapSource shownBitmap)
                 {
-                    imgW = bs0.PixelWidth;
-                    imgH = bs0.PixelHeight;
+                    imgW = shownBitmap.PixelWidth;
+                    imgH = shownBitmap.PixelHeight;
                 }
                 else
                 {
@@ -118,11 +118,11 @@ namespace GarviRia.Operator.UI
                     {
                         if (_groupCropIsVideo)
                         {
-                            var mp4 = await Task.Run(() => ExportCroppedMedia(source, rect, outW, outH, false, true));
-                            if (!string.IsNullOrEmpty(mp4) && ChatListAnimImage.TryComposeGifFile(mp4!, out frames, out delays)
+                            var gifPath = await Task.Run(() => ExportCroppedMedia(source, rect, outW, outH, false, true));
+                            if (!string.IsNullOrEmpty(gifPath) && ChatListAnimImage.TryComposeGifFile(gifPath!, out frames, out delays)
                                 && frames.Count > 1)
                             {
-                                outPath = mp4!;
+                                outPath = gifPath!;
                                 isGif = true;
                             }
                         }

@@ -356,14 +356,14 @@ namespace GarviRia.Operator.UI
                     {
                         try
                         {
-                            var viaLogin = await _market.GetLinkPreviewAsync(url).ConfigureAwait(true);
-                            if (viaLogin != null && !string.IsNullOrWhiteSpace(viaLogin.Title))
+                            var serverMeta = await _market.GetLinkPreviewAsync(url).ConfigureAwait(true);
+                            if (serverMeta != null && !string.IsNullOrWhiteSpace(serverMeta.Title))
                             {
-                                meta = viaLogin;
+                                meta = serverMeta;
                             }
                             else if (meta == null)
                             {
-                                meta = viaLogin;
+                                meta = serverMeta;
                             }
                         }
                         catch (Exception)

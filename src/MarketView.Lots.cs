@@ -570,10 +570,7 @@ namespace GarviRia.Operator.UI
                 // The flag stops the selection change below from refreshing the list early; the
                 // refresh runs once after the raw list and the sort are both set.
                 _userReviewsSortReady = false;
-                if (CmbUserReviewsSort.SelectedIndex < 0)
-                    CmbUserReviewsSort.SelectedIndex = 0;
-                else
-                    CmbUserReviewsSort.SelectedIndex = 0;
+                CmbUserReviewsSort.SelectedIndex = 0;
                 _userReviewsSortReady = true;
                 RefreshUserReviewsList();
                 TxtUserReviewsEmpty.Visibility = _userReviewsRaw.Count == 0

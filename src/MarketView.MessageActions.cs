@@ -61,10 +61,10 @@ namespace GarviRia.Operator.UI
                 ImageSource preview = TryCreateLocalImagePreview(path);
                 // List preview text falls back from caption, to the server file name, to the local
                 // file name, to a paperclip.
-                string preview2 = !string.IsNullOrEmpty(caption)
+                string listPreview = !string.IsNullOrEmpty(caption)
                     ? caption
                     : (msg.FileName ?? Path.GetFileName(path) ?? "📎");
-                UpdateChatListPreview(channel, msg.Sender ?? _login, preview2, msg.CreatedAt);
+                UpdateChatListPreview(channel, msg.Sender ?? _login, listPreview, msg.CreatedAt);
                 // The message may already be in the list, for example pushed by the server before
                 // this call returned. In that case enrich it rather than insert a duplicate. An id
                 // of zero or less never matches.
@@ -261,7 +261,7 @@ namespace GarviRia.Operator.UI
             // Edit is enabled for an editable lot regardless of the edit window, and for plain own
             // text only while that window is open. Text outside the window keeps a visible but
             // dimmed Edit item.
-            ContextPopups.BtnMsgEdit.IsEnabled = canEditLot || (canEdit && canEditLot == false);
+            ContextPopups.BtnMsgEdit.IsEnabled = canEditLot || canEdit;
             ContextPopups.BtnMsgDelete.IsEnabled = canDelete && withinEditWindow;
             ContextPopups.BtnMsgEdit.Opacity = ContextPopups.BtnMsgEdit.IsEnabled ? 1.0 : 0.45;
             ContextPopups.BtnMsgDelete.Opacity = ContextPopups.BtnMsgDelete.IsEnabled ? 1.0 : 0.45;

@@ -215,23 +215,23 @@ public partial class MarketView
                 try
                 {
                     var listing = await _scripts.ListAsync(_token, pn.RelPath).ConfigureAwait(true);
-                    var dirEntriesExpand = listing.Entries
+                    var dirEntries = listing.Entries
                         .Where(x => x.Type == "dir")
                         .OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
                         .ToList();
-                    var childRelsExpand = dirEntriesExpand
+                    var childRels = dirEntries
                         .Select(entry => string.IsNullOrEmpty(pn.RelPath)
                             ? entry.Name
                             : $"{pn.RelPath}/{entry.Name}")
                         .ToList();
-                    var hasSubdirsExpand = await ProbeHasSubdirsAsync(childRelsExpand).ConfigureAwait(true);
-                    for (var di = 0; di < dirEntriesExpand.Count; di++)
+                    var hasSubdirs = await ProbeHasSubdirsAsync(childRels).ConfigureAwait(true);
+                    for (var di = 0; di < dirEntries.Count; di++)
                     {
                         parent.Items.Add(CreateFolderTreeItem(
-                            childRelsExpand[di],
-                            dirEntriesExpand[di].Name,
+                            childRels[di],
+                            dirEntries[di].Name,
                             false,
-                            hasSubdirsExpand[di]));
+                            hasSubdirs[di]));
                     }
                 }
                 catch

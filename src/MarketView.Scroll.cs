@@ -86,16 +86,16 @@ public partial class MarketView : UserControl, IDisposable
     /// <summary>
     /// Waits for the layout of what was just added (images, previews) and then scrolls to the
     /// end, unless the user has left the bottom meanwhile. Only the latest of several calls in
-    /// flight scrolls (_unreadPinGen).
+    /// flight scrolls (_scrollToEndGen).
     /// </summary>
     private async Task ScrollMessagesToEndAfterLayoutAsync()
     {
-        int gen = ++_unreadPinGen;
+        int gen = ++_scrollToEndGen;
         await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Loaded);
-        if (gen != _unreadPinGen || !_stickToBottom) return;
+        if (gen != _scrollToEndGen || !_stickToBottom) return;
         ScrollMessagesToEnd();
         await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
-        if (gen != _unreadPinGen || !_stickToBottom) return;
+        if (gen != _scrollToEndGen || !_stickToBottom) return;
         // Rows measured in the first pass can change the extent once more.
         _messageScroll?.ScrollToEnd();
     }

@@ -155,16 +155,16 @@ namespace GarviRia.Operator.UI
         /// (см. ApplySidePanelsFromSettings для запуска с диска).</summary>
         private void ApplySidePanelsLayout()
         {
-            bool inLeft = _leftPanelKind == 1;
+            bool inScripts = _leftPanelKind == 1;
             bool inChats = _leftPanelKind == 2;
             // Одна общая левая колонка: показывается либо ScriptsPanel, либо ChatsPanel.
-            bool leftVisible = inLeft || inChats;
+            bool leftVisible = inScripts || inChats;
 
-            ScriptsPanel.Visibility = inLeft ? Visibility.Visible : Visibility.Collapsed;
+            ScriptsPanel.Visibility = inScripts ? Visibility.Visible : Visibility.Collapsed;
             ChatsPanel.Visibility = inChats ? Visibility.Visible : Visibility.Collapsed;
             ScriptsColBorder.Visibility = leftVisible ? Visibility.Visible : Visibility.Collapsed;
-            BtnToggleScripts.ToolTip = Loc.Get(inLeft ? "StrMarketHideScripts" : "StrMarketShowScripts");
-            BtnToggleScripts.Opacity = inLeft ? 1.0 : 0.85;
+            BtnToggleScripts.ToolTip = Loc.Get(inScripts ? "StrMarketHideScripts" : "StrMarketShowScripts");
+            BtnToggleScripts.Opacity = inScripts ? 1.0 : 0.85;
             BtnToggleChats.ToolTip = Loc.Get(inChats ? "StrMarketHideChats" : "StrMarketShowChats");
             // While the rail needs attention, ApplyChatsRailBlink owns the button opacity and
             // forces it to 1.

@@ -197,7 +197,7 @@ public partial class MarketView : UserControl, IDisposable
     private bool _hasMoreOlder = true;
     private bool _suppressScrollHandler;
     private bool _suppressReadSync;
-    private int _unreadPinGen;
+    private int _scrollToEndGen;
     private bool _hasMoreNewer;          // есть ли загруженные позже кеша сообщения (можно листать вниз дальше)
     private bool _scrollPagingEnabled;   // подгрузки прокруткой только после смены чата и первого рендера
     private bool _markReadAfterLoad;     // дочитать лэст-активное окно, когда пагинация вверх/вниз закончилась

@@ -681,7 +681,7 @@ internal sealed class MessageVm : INotifyPropertyChanged
         var isVideoFile = false;
         var isAudioFile = false;
         var isLink = false;
-        var linkCaption = "";
+        var caption = "";
 
         var bodyText = m.Body ?? "";
         var linkUrl = "";
@@ -703,13 +703,13 @@ internal sealed class MessageVm : INotifyPropertyChanged
             {
                 if (!string.IsNullOrEmpty(m.Body)
                     && !string.Equals(m.Body, fileName, StringComparison.OrdinalIgnoreCase))
-                    linkCaption = m.Body;
+                    caption = m.Body;
                 bodyText = "";
             }
             else
                 bodyText = fileName ?? m.Body ?? "";
         }
-        else if (!isSystem && !isLot && TryParseLinkBody(bodyText, out linkUrl, out linkCaption))
+        else if (!isSystem && !isLot && TryParseLinkBody(bodyText, out linkUrl, out caption))
         {
             isLink = true;
             if (Uri.TryCreate(linkUrl, UriKind.Absolute, out var linkUri))
@@ -802,12 +802,12 @@ internal sealed class MessageVm : INotifyPropertyChanged
             TimeText = FormatTime(ParseCreated(m.CreatedAt)),
             FileRel = fileRel,
             FileName = fileName,
-            MediaCaption = isLink ? "" : linkCaption,
+            MediaCaption = isLink ? "" : caption,
             LinkUrl = linkUrl,
             LinkHost = linkHost,
             LinkProvider = linkProvider,
             LinkCanPlay = linkCanPlay,
-            LinkTitle = isLink ? linkCaption : "",
+            LinkTitle = isLink ? caption : "",
             MediaExpired = m.MediaExpired
                            || (kind == "file" && string.IsNullOrEmpty(fileRel)
                                && !string.IsNullOrEmpty(fileName)),

@@ -93,10 +93,10 @@ internal static class VideoPosterHelper
                 CancellationTokenSource? cts = null;
                 try
                 {
-                    var myOpened = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-                    EventHandler openHandler = (_, _) => myOpened.TrySetResult();
+                    var openTcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                    EventHandler openHandler = (_, _) => openTcs.TrySetResult();
                     EventHandler<ExceptionEventArgs> failHandler = (_, e) =>
-                        myOpened.TrySetException(e.ErrorException ?? new InvalidOperationException("MediaFailed"));
+                        openTcs.TrySetException(e.ErrorException ?? new InvalidOperationException("MediaFailed"));
 
                     player = new MediaPlayer { ScrubbingEnabled = true, Volume = 0 };
                     player.MediaOpened += openHandler;
@@ -106,11 +106,11 @@ internal static class VideoPosterHelper
                     // Opening is bounded to 12 s. On timeout the await throws, and the outer catch
                     // falls back to the FFmpeg capture.
                     cts = new CancellationTokenSource(TimeSpan.FromSeconds(12));
-                    await using var _ = cts.Token.Register(() => myOpened.TrySetCanceled());
+                    await using var _ = cts.Token.Register(() => openTcs.TrySetCanceled());
 
                     // This resumes on the dispatcher, because MediaPlayer and the drawing calls
                     // below must stay on the thread that created the player.
-                    try { await myOpened.Task.ConfigureAwait(true); }
+                    try { await openTcs.Task.ConfigureAwait(true); }
                     finally
                     {
                         player.MediaOpened -= openHandler;

@@ -98,7 +98,7 @@ internal static class BrowserEnvironment
     /// This returns the media profile that uses the proxy, not the direct one. UserDataFolder, by
     /// contrast, points at the direct profile. Without a proxy in the settings it goes direct too.
     /// </summary>
-    public static async Task<CoreWebView2Environment> GetAsync(CancellationToken ct = default)
+    public static async Task<CoreWebView2Environment> GetMediaAsync(CancellationToken ct = default)
     {
         if (_mediaEnv is not null) return _mediaEnv;
 

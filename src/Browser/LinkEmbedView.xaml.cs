@@ -98,7 +98,7 @@ public partial class LinkEmbedView : UserControl
             // navigate.
             if (!_ready)
             {
-                var env = await BrowserEnvironment.GetAsync().ConfigureAwait(true);
+                var env = await BrowserEnvironment.GetMediaAsync().ConfigureAwait(true);
                 if (gen != _loadGen || !IsVisible) return;
                 await Web.EnsureCoreWebView2Async(env).ConfigureAwait(true);
                 if (gen != _loadGen || !IsVisible) return;

@@ -75,7 +75,7 @@ public partial class LinkEmbedWindow : Window
         ChatPlaybackHub.NotifyStarting(this);
         try
         {
-            var env = await BrowserEnvironment.GetAsync().ConfigureAwait(true);
+            var env = await BrowserEnvironment.GetMediaAsync().ConfigureAwait(true);
             await Web.EnsureCoreWebView2Async(env).ConfigureAwait(true);
             var core = Web.CoreWebView2!;
             core.Settings.IsStatusBarEnabled = false;
