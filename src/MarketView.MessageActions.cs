@@ -155,7 +155,7 @@ namespace GarviRia.Operator.UI
         }
         #endregion
 
-        #region Media / file attachments
+        #region Message actions: context menu, reactions, reply, edit, delete
         private void BtnCreateLot_Click(object sender, RoutedEventArgs e)
         {
             if (_market == null) return;
