@@ -18,7 +18,6 @@ using System.Windows.Threading;
 using GarviRia.Operator.Core;
 using GarviRia.Operator.Services;
 using Microsoft.Web.WebView2.Core;
-using WmPoint = System.Windows.Point;
 
 namespace GarviRia.Operator.UI
 {
